@@ -54,7 +54,7 @@ namespace LanlaNia.MobileApp
 				AlertField value;
 				if (Values.TryGetValue(placeholder, out value))
 				{
-					text.Append(value.GetMarkupValue());
+					text.Append(value?.GetMarkupValue());
 				}
 				else
 				{

@@ -1153,7 +1153,8 @@ namespace LanlaNia.MobileApp
 
 		public static bool IsSimpleTask(int taskId)
 		{
-			return false;
+			using (var conn = LockedConnection.Get(GetConnectionString(), false))
+				return conn.ExecuteScalar<bool>("select simpleTask from tasks where id = ?", taskId);
 		}
 
 		//  methods below work with files ommiting state check
@@ -1320,11 +1321,11 @@ namespace LanlaNia.MobileApp
 			// Non-fatal cancellations go only to the debug log and are never stored for upload.
 			if (!fatal && e is OperationCanceledException)
 			{
-				Services.TryGet<IDebugLog>().Log(e, fileName, lineNumber);
+				Services.TryGet<IDebugLog>()?.Log(e, fileName, lineNumber);
 				return;
 			}
 
-			Services.TryGet<IDebugLog>().Log(e, fileName, lineNumber);
+			Services.TryGet<IDebugLog>()?.Log(e, fileName, lineNumber);
 			if (fileName != null && lineNumber != 0)
 				e.Data["LogError.From"] = Utilities.GetFileLine(fileName, lineNumber);
 			Safe(() =>

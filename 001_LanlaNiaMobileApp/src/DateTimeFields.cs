@@ -109,7 +109,7 @@ namespace LanlaNia.MobileApp
          {
             // Only the time of day is kept, placed on day one of year one, so two times compare
             // equal whatever date they were entered on.
-            Value = new DateTimeOffset(new DateTime(parsed.TimeOfDay.Ticks));
+            Value = new DateTimeOffset(parsed.TimeOfDay.Ticks, TimeSpan.Zero);
             return true;
          }
 

@@ -16,7 +16,7 @@ namespace LanlaNia.MobileApp
 		{
 		}
 
-		public async Task Init(bool forceNew = false)
+		public async System.Threading.Tasks.Task Init(bool forceNew = false)
 		{
 			curve = new Ed25519();
 
@@ -58,7 +58,7 @@ namespace LanlaNia.MobileApp
 			return str == null ? null : Convert.FromBase64String(str);
 		}
 
-		private static Task SavePrivateKey(byte[] privateKeyData)
+		private static System.Threading.Tasks.Task SavePrivateKey(byte[] privateKeyData)
 		{
 			var str = Convert.ToBase64String(privateKeyData);
 			return SecureStorage.SetAsync(privateKeyName, str);

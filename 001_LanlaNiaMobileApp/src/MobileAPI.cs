@@ -117,7 +117,7 @@ namespace LanlaNia.MobileApp
 				return TaskList.ReadFromApi(reader);
 		}
 
-		public static async Task SaveDeviceTasks(string domain, Guid deviceGuid, Guid taskGuid, string valueXml, CancellationToken token)
+		public static async System.Threading.Tasks.Task SaveDeviceTasks(string domain, Guid deviceGuid, Guid taskGuid, string valueXml, CancellationToken token)
 		{
 			string uri = BuildURL(domain, "SaveDeviceResult", Option("deviceguid", deviceGuid.ToString("N")), Option("jobguid", taskGuid.ToString("N")));
 
@@ -129,7 +129,7 @@ namespace LanlaNia.MobileApp
 			}
 		}
 
-		public static Task SaveDeviceAlerts(string domain, Guid deviceGuid, Guid taskGuid, string valueXml, CancellationToken token) =>
+		public static System.Threading.Tasks.Task SaveDeviceAlerts(string domain, Guid deviceGuid, Guid taskGuid, string valueXml, CancellationToken token) =>
 			SaveDeviceTasks(domain, deviceGuid, taskGuid, valueXml, token);
 
 		public static async Task<Guid> UploadFile(string domain, Guid deviceGuid, Guid taskGuid, string fileName, string mimeType, Stream content, CancellationToken token = default(CancellationToken))

@@ -63,8 +63,8 @@ namespace LanlaNia.MobileApp
             if (!int.TryParse(reader.GetAttribute("rows"), out Rows)) Rows = 5;
             Preformatted = reader.GetAttribute("pre") != null;
 
-            // Non-short-circuit & means Read runs even for an empty element; for an empty element
-            // no value is added at all.
+            // Non-short-circuit & means Read runs even for an empty element, which gets a null
+            // value.
             if (!reader.IsEmptyElement & reader.Read())
             {
                 reader.MoveToContent();
@@ -88,6 +88,8 @@ namespace LanlaNia.MobileApp
 
                 reader.ReadEndElement();    // read </field>
             }
+            else
+                AddValue(null);
         }
 
     }
