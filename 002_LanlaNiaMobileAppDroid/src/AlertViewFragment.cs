@@ -27,6 +27,7 @@ using WebView = Android.Webkit.WebView;
 
 namespace LanlaNia.MobileApp.Droid
 {
+    using Task = System.Threading.Tasks.Task;
     public class AlertViewFragment : TableViewFragment, INavigationStep, SwipeRefreshLayout.IOnRefreshListener
     {
         public AlertViewFragment()
@@ -201,19 +202,19 @@ namespace LanlaNia.MobileApp.Droid
                 }
                 switch (AppContext.State)
                 {
-                    case AppContextState.NotInitialized:
+                    case AppContextState.NotPaired:
                         // Request code 2222 starts pairing when the app is not yet initialized.
                         Activity.StartActivityForResult(typeof(PairActivity), 2222);
                         break;
-                    case AppContextState.Ready:
+                    case AppContextState.Idle:
                         refresher.Refreshing = false;
                         toastText = AppContext.LastRefresh == TaskList.NoLastUpdate ? Properties.Res.StatusNeedsRefresh : string.Format(Properties.Res.StatusLastUpdated, Utilities.FormatUtcDate(AppContext.LastRefresh, true));
                         break;
-                    case AppContextState.Receiving:
+                    case AppContextState.Downloading:
                         toastText = Properties.Res.StatusDownloading;
                         break;
-                    case AppContextState.Sending:
-                    case AppContextState.Refreshing:
+                    case AppContextState.Uploading:
+                    case AppContextState.SendingLogs:
                         toastText = Properties.Res.StatusSending;
                         break;
                 }

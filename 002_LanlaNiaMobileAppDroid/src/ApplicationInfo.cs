@@ -11,8 +11,6 @@ using Java.Security.Cert;
 using Java.Util;
 using System.Globalization;
 using System.IO;
-using LanlaNia.Core;
-using LanlaNia.Core.Service;
 
 namespace LanlaNia.MobileApp.Droid
 {

@@ -55,8 +55,8 @@ namespace LanlaNia.MobileApp.Droid {
 
 				string description = context.ApplicationInfo.LoadLabel(context.PackageManager);
 				string notificationChannelId = context.ApplicationInfo.PackageName + ".newTasksAlerts";
-				Intent intent1 = new Intent(context, typeof(MainActivity)).PutExtra("boxType", (int)BoxType.Inbox);
-				Intent intent2 = new Intent(context, typeof(MainActivity)).PutExtra("boxType", (int)BoxType.Alert);
+				Intent intent1 = new Intent(context, typeof(MainActivity)).PutExtra("boxType", (int)TaskState.Inbox);
+				Intent intent2 = new Intent(context, typeof(MainActivity)).PutExtra("boxType", (int)TaskState.Sticky);
 				// Request codes 1 and 2 keep the two PendingIntents distinct. With the same code,
 				// UpdateCurrent would overwrite the first one's extras.
 				PendingIntent pendingIntent1 = PendingIntent.GetActivity(context, 1, intent1, PendingIntentFlags.UpdateCurrent);

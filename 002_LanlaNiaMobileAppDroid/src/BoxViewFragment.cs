@@ -20,6 +20,7 @@ using Res = LanlaNia.MobileApp.Properties.Res;
 
 namespace LanlaNia.MobileApp.Droid
 {
+  using Task = System.Threading.Tasks.Task;
   /// <summary>
   /// List of incoming, outgoing or sent tasks; the box type decides title, menu, refresh,
   /// swipe-to-delete and which app events trigger a reload.
@@ -368,11 +369,11 @@ namespace LanlaNia.MobileApp.Droid
           bannerView.Visibility = ViewStates.Gone;
         }
         switch (AppContext.State) {
-          case AppContextState.NeedsPairing:
+          case AppContextState.NotPaired:
             // Each state change while pairing is needed starts the pairing screen again.
             Activity.StartActivityForResult (typeof (PairActivity), 2222);
             break;
-          case AppContextState.Ready:
+          case AppContextState.Idle:
             refresher.Refreshing = false;
             if (boxType == TaskState.Inbox) {
               if (AppContext.LastRefresh != TaskList.NoLastUpdate) {
@@ -382,11 +383,11 @@ namespace LanlaNia.MobileApp.Droid
               }
             }
             break;
-          case AppContextState.Refreshing:
+          case AppContextState.Downloading:
             toastStr = Res.StatusDownloading;
             break;
-          case AppContextState.Sending:
-          case AppContextState.Submitting:
+          case AppContextState.Uploading:
+          case AppContextState.SendingLogs:
             toastStr = Res.StatusSending;
             break;
         }

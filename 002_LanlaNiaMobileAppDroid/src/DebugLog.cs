@@ -1,7 +1,6 @@
 using Android.Util;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using LanlaNia.Core.Service;
 
 namespace LanlaNia.MobileApp.Droid
 {

@@ -12,7 +12,6 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
 
-using LanlaNia.MobileApp.Core;
 
 using View = Android.Views.View;
 using Uri = Android.Net.Uri;

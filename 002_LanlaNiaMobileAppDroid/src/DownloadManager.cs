@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using LanlaNia.Core;
-using LanlaNia.Core.Service;
 
 
 namespace LanlaNia.MobileApp.Droid

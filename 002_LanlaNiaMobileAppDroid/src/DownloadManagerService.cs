@@ -5,8 +5,6 @@ using Java.Net;
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using LanlaNia.Core;
-using LanlaNia.Core.Service;
 
 namespace LanlaNia.MobileApp.Droid
 {
@@ -115,9 +113,9 @@ namespace LanlaNia.MobileApp.Droid
                         }
                     }
                 }
-                if (!System.IO.Directory.Exists(ApplicationInfo.FileCachePath))
+                if (!System.IO.Directory.Exists(Droid.ApplicationInfo.FileCachePath))
                 {
-                    System.IO.Directory.CreateDirectory(ApplicationInfo.FileCachePath);
+                    System.IO.Directory.CreateDirectory(Droid.ApplicationInfo.FileCachePath);
                 }
                 System.IO.File.Move(tempPath, localPath);
                 // Cleared so the error path does not truncate a file that is already in the cache.

@@ -1,7 +1,5 @@
 using Xamarin.Android.Net;
 using System.Net.Http;
-using LanlaNia.Core;
-using LanlaNia.Core.Service;
 
 namespace LanlaNia.MobileApp.Droid
 {

@@ -17,6 +17,7 @@ using Xamarin.Controls;
 
 namespace LanlaNia.MobileApp.Droid
 {
+	using Location = Android.Locations.Location;
 	[Activity(Theme = "@style/AppTheme.Translucent", ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
 	public partial class LocationActivity : AppCompatActivity
 	{

@@ -4,6 +4,7 @@ using Android.Locations;
 using Android.OS;
 
 namespace LanlaNia.MobileApp.Droid {
+	using Location = Android.Locations.Location;
 	/// <summary>
 	/// Singleton that shares one set of location updates among handlers. A handler that returns
 	/// true is done and is removed, and updates stop once no handlers remain.

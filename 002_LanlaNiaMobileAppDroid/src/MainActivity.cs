@@ -25,6 +25,7 @@ using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 
 namespace LanlaNia.MobileApp.Droid
 {
+	using Task = System.Threading.Tasks.Task;
 	/// <summary>
 	/// Single activity for every box. The drawer picks the box, a list shows its tasks, and a
 	/// detail shows one task. When the layout has a right-side pane (tablet), the list sits in that
@@ -232,7 +233,7 @@ namespace LanlaNia.MobileApp.Droid
 			FireSelectTask(boxType, selectedTaskId);
 			// A resumed screen older than ten minutes triggers an immediate full sync.
 			if (AppContext.LastRefresh < DateTime.UtcNow.AddMinutes(-10))
-				BackgroundSync.StartSyncNow(immediate: true, withTasks: true);
+				BackgroundSync.StartSyncNow(send: true, receive: true);
 		}
 
 		protected override void OnStop()
@@ -536,7 +537,7 @@ namespace LanlaNia.MobileApp.Droid
 			span.SetSpan(new Android.Text.Style.ForegroundColorSpan(color), 0, span.Length(), Android.Text.SpanTypes.ExclusiveExclusive);
 			item.SetTitle(new Android.Text.SpannableString(span));
 
-			((TextView)item.ActionView).Text = Platform.ApplicationInfo.ApplicationVersion;
+			((TextView)item.ActionView).Text = Droid.ApplicationInfo.ApplicationVersion;
 		}
 
 		/// <summary>
@@ -630,7 +631,7 @@ namespace LanlaNia.MobileApp.Droid
 		{
 			var menu = navigationView.Menu;
 			((TextView)menu.FindItem(Resource.Id.menu_inbound).ActionView).Text = GetCountByType(data, TaskState.Queue);
-			((TextView)menu.FindItem(Resource.Id.menu_sticky_board).ActionView).Text = GetCountByType(data, TaskState.Sticky);
+			((TextView)menu.FindItem(Resource.Id.menu_sticky_board).ActionView).Text = GetCountByType(data, TaskState.Alert);
 			((TextView)menu.FindItem(Resource.Id.menu_outbound).ActionView).Text = GetCountByType(data, TaskState.Outbox);
 			((TextView)menu.FindItem(Resource.Id.menu_incomplete).ActionView).Text = GetCountByType(data, TaskState.Incomplete);
 		}
@@ -644,7 +645,7 @@ namespace LanlaNia.MobileApp.Droid
 			switch (requestCode)
 			{
 				case PAIR_UNPAIR_REQUEST:
-					BackgroundSync.StartSyncNow(withTasks: true);
+					BackgroundSync.StartSyncNow(send: true, receive: true);
 					break;
 				case SIMPLE_TASK_REQUEST:
 					SetCountsDirty();

@@ -6,7 +6,6 @@ using Android.OS;
 using Android.Runtime;
 using AndroidX.AppCompat.App;
 using Plugin.FirebasePushNotification;
-using LanlaNia.MobileApp.Droid.Platform;
 using LanlaNia.MobileApp.Properties;
 
 namespace LanlaNia.MobileApp.Droid
@@ -40,8 +39,8 @@ namespace LanlaNia.MobileApp.Droid
 
 			Services.Add<INetworkExceptionFilter>(NetworkExceptionFilter.Instance);
 			Services.Add<IHttpMessageHandlerFactory>(HttpMessageHandlerFactory.Instance);
-			Services.Add<IApplicationInfo>(Platform.ApplicationInfo.Instance);
-			Services.Add<IDownloadManager>(Platform.DownloadManager.Init(this));
+			Services.Add<IApplicationInfo>(Droid.ApplicationInfo.Instance);
+			Services.Add<IDownloadManager>(DownloadManager.Init(this));
 			Services.Add<IDebugLog>(DebugLog.Init(PackageName));
 
 			var hasToken = AppContext.TryInit();
@@ -100,7 +99,7 @@ namespace LanlaNia.MobileApp.Droid
 			if (data.Data.TryGetValue("content-available", out var value) && "1".Equals(value))
 			{
 				DebugLog.Log("PUSH: Got notification");
-				BackgroundSync.StartSyncNow(withTasks: true, chatMessages: true);
+				BackgroundSync.StartSyncNow(send: true, receive: true);
 			}
 		}
 
@@ -112,7 +111,7 @@ namespace LanlaNia.MobileApp.Droid
 				if (e.GetType().FullName == "Android.Runtime.JavaProxyThrowable")
 					e = e.InnerException ?? e;
 
-				AppContext.LogError(e, saveLog: true);
+				AppContext.LogError(e, fatal: true);
 			}
 		}
 	}

@@ -163,7 +163,7 @@ namespace LanlaNia.MobileApp.Droid
         {
             // Each step transition gets an animation that disables touch, so a tap during the
             // slide cannot start a second push or pop.
-            return LoadAnimationWithNoInteraction(this, nextAnim);
+            return OSUtilities.LoadAnimationWithNoInteraction(this, nextAnim);
         }
 
         /// <summary>
@@ -504,7 +504,7 @@ namespace LanlaNia.MobileApp.Droid
             // never shown.
             OnCreate(savedInstanceState, () =>
             {
-                if (!HasCamera(this))
+                if (!OSUtilities.HasCamera(this))
                 {
                     return new PairLoginFragment() { AllowBack = false };
                 }
@@ -534,7 +534,7 @@ namespace LanlaNia.MobileApp.Droid
             var loginButton = view.FindViewById<TextView>(Resource.Id.loginButton);
             // A URLSpan with "#" only styles the text as a link. The tap is handled by the Click
             // handler below.
-            loginButton.SetText(Append(new Android.Text.SpannableStringBuilder(),
+            loginButton.SetText(OSUtilities.Append(new Android.Text.SpannableStringBuilder(),
                 Res.ActionLogin, new Android.Text.Style.URLSpan("#")), BufferType.Spannable);
             loginButton.Click += (_, __) => this.NavigationManager.PushStep(new PairLoginFragment());
             return view;
@@ -605,7 +605,7 @@ namespace LanlaNia.MobileApp.Droid
             base.OnStop();
         }
 
-        async Task DoLogin()
+        async System.Threading.Tasks.Task DoLogin()
         {
             var loginButton = View.FindViewById<Button>(Resource.Id.loginButton);
             var emailLayout = View.FindViewById<TextInputLayout>(Resource.Id.emailLayout);
@@ -737,7 +737,7 @@ namespace LanlaNia.MobileApp.Droid
             base.OnStop();
         }
 
-        async Task DoPair()
+        async System.Threading.Tasks.Task DoPair()
         {
             var progress = View.FindViewById<ProgressBar>(Resource.Id.progress);
             var progressLabel = View.FindViewById<TextView>(Resource.Id.progressLabel);
@@ -795,7 +795,7 @@ namespace LanlaNia.MobileApp.Droid
 
         public override Animation OnCreateAnimation(int transit, bool enter, int nextAnim)
         {
-            return LoadAnimationWithNoInteraction(this, nextAnim);
+            return OSUtilities.LoadAnimationWithNoInteraction(this, nextAnim);
         }
 
         /// <summary>
@@ -881,7 +881,7 @@ namespace LanlaNia.MobileApp.Droid
             base.OnStop();
         }
 
-        async Task DoUnpair()
+        async System.Threading.Tasks.Task DoUnpair()
         {
             var progress = View.FindViewById<ProgressBar>(Resource.Id.progress);
             var progressLabel = View.FindViewById<TextView>(Resource.Id.progressLabel);
@@ -902,7 +902,7 @@ namespace LanlaNia.MobileApp.Droid
                 CrossFirebasePushNotification.Current.UnregisterForPushNotifications();
                 // After unpairing, the pairing flow is pushed on top, using the same camera check
                 // as PairActivity.
-                NavigationManager.PushStep(!HasCamera(this.Context) ? new PairLoginFragment() { AllowBack = false } : (NavigationStepFragment)new PairInstructionsFragment());
+                NavigationManager.PushStep(!OSUtilities.HasCamera(this.Context) ? new PairLoginFragment() { AllowBack = false } : (NavigationStepFragment)new PairInstructionsFragment());
             }
             else
             {

@@ -27,6 +27,10 @@ using LanlaNia.MobileApp.Properties;
 
 namespace LanlaNia.MobileApp.Droid {
 	static class OSUtilities {
+		public static void LogError(this Exception e, [System.Runtime.CompilerServices.CallerFilePath] string fileName = null, [System.Runtime.CompilerServices.CallerLineNumber] int lineNumber = 0) {
+			AppContext.LogError(e, false, fileName, lineNumber);
+		}
+
 		public static bool HasCamera(this Context context) {
 			return context.PackageManager.HasSystemFeature(PackageManager.FeatureCamera);
 		}

@@ -14,6 +14,8 @@ using System.Text;
 namespace LanlaNia.MobileApp.Droid {
     [Activity(ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
     public class ScanBarcodeActivity : NavigationActivity {
+        public const int ScanRequestCode = DetailFragment.BarcodeActivityRequest;
+
         protected override void OnCreate(Bundle savedInstanceState) {
             // The barcode format comes from the intent extra "format", with QR code as the
             // default.
