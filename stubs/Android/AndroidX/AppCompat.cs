@@ -6,7 +6,6 @@ using Android.App;
 using Android.Content;
 using Android.Content.Res;
 using Android.Graphics.Drawables;
-using Android.OS;
 using Android.Stubs;
 using Android.Util;
 using Android.Views;
@@ -35,13 +34,13 @@ namespace AndroidX.AppCompat.App
 		IMenuItem HomeItem()
 		{
 			var m = (IMenu)HostFactory.Create("Android.Views.IMenu", this);
-			return m.Add(0, global::Android.Resource.Id.Home, 0, SupportActionBar.Title ?? "");
+			return m.Add(0, Android.Resource.Id.Home, 0, SupportActionBar.Title ?? "");
 		}
 		public virtual bool OnSupportNavigateUp() { return false; }
 		public override bool OnMenuItemSelected(int featureId, IMenuItem item)
 		{
 			if (base.OnMenuItemSelected(featureId, item)) return true;
-			return item.ItemId == global::Android.Resource.Id.Home && bar != null && bar.HomeAsUp && OnSupportNavigateUp();
+			return item.ItemId == Android.Resource.Id.Home && bar != null && bar.HomeAsUp && OnSupportNavigateUp();
 		}
 		// Device hook: the up/navigation button of the action bar's toolbar (or the home item when there is no toolbar).
 		public bool HostUp()
@@ -213,7 +212,7 @@ namespace AndroidX.AppCompat.Graphics.Drawable
 	// The hamburger (progress 0) that turns into the back arrow (progress 1).
 	public class DrawerArrowDrawable : global::Android.Graphics.Drawables.Drawable
 	{
-		public DrawerArrowDrawable(Context context) { HostSource = "drawer_arrow"; }
+		public DrawerArrowDrawable(Context context) { Progress = 0; }
 		public int Color { get; set; }
 		float progress;
 		public float Progress

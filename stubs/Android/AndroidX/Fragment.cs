@@ -333,7 +333,7 @@ namespace AndroidX.Fragment.App
 			if (target == 0) ExecutePendingTransactions();
 			foreach (var f in added.ToList()) Move(f, target);
 			foreach (var f in Active().Where(f => !f.added && f.state > Math.Min(target, 1)).ToList()) Move(f, Math.Min(target, 1));
-			if (target == 0) { stack.Clear(); pending.Clear(); menus.Clear(); }
+			if (target == 0) { foreach (var f in added) f.added = false; added.Clear(); stack.Clear(); pending.Clear(); menus.Clear(); }
 		}
 		void Move(Fragment f, int target)
 		{

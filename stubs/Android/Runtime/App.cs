@@ -14,8 +14,6 @@ using Android.Widget;
 namespace Android.App
 {
 	public enum Result { FirstUser = 1, Ok = -1, Canceled = 0 }
-	public enum StartCommandFlags { None = 0, Redelivery = 1, Retry = 2 }
-	public enum StartCommandResult { NotSticky = 2, Sticky = 1, RedeliverIntent = 3 }
 	public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }
 	[Flags]
 	public enum NotificationDefaults { Sound = 1, Vibrate = 2, Lights = 4, All = -1 }
@@ -95,7 +93,6 @@ namespace Android.App
 		public abstract IBinder OnBind(Intent intent);
 		public virtual void OnCreate() { }
 		public virtual void OnDestroy() { }
-		public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId) { return StartCommandResult.NotSticky; }
 		public void StopSelf() { DeviceHost.StopService(this); }
 	}
 
@@ -117,10 +114,8 @@ namespace Android.App
 		public Application Application { get { return Application.Current; } }
 		public bool IsFinishing { get; internal set; }
 		public bool IsDestroyed { get; internal set; }
-		public Activity CallingActivity { get { return HostCaller; } }
 		string title;
 		public string Title { get { return title ?? (title = AppManifest.ActivityLabel(GetType())); } set { title = value; } }
-		public void SetTitle(int titleId) { Title = GetString(titleId); }
 		public override Android.Content.Res.Resources.Theme Theme { get { return Resources.GetTheme(AppManifest.ThemeOf(GetType())); } }
 		public Window Window { get { return window ?? (window = (Window)HostFactory.Create("Android.Views.Window", this)); } }
 		public IWindowManager WindowManager { get { return (IWindowManager)GetSystemService(WindowService); } }
@@ -152,7 +147,6 @@ namespace Android.App
 		public void SetResult(Result resultCode) { SetResult(resultCode, null); }
 		public void SetResult(Result resultCode, Intent data) { HostResultCode = resultCode; HostResultData = data; }
 		public virtual void Finish() { if (IsFinishing) return; IsFinishing = true; DeviceHost.Finish(this); }
-		public void Recreate() { DeviceHost.Post(() => ActivityStack.Recreate(this)); }
 		public void InvalidateOptionsMenu()
 		{
 			if (menuQueued) return;
@@ -236,7 +230,6 @@ namespace Android.App
 		public Context Context { get; }
 		public bool IsShowing { get; private set; }
 		public bool Cancelable { get; private set; } = true;
-		public event EventHandler DismissEvent, CancelEvent, ShowEvent;
 
 		// What the device shows and answers.
 		public string HostTitle { get; set; }
@@ -249,13 +242,8 @@ namespace Android.App
 		public Action<string> HostInput { get; set; }
 
 		public void SetTitle(string title) { HostTitle = title; }
-		public void SetTitle(int titleId) { HostTitle = Context.GetString(titleId); }
 		public virtual void SetContentView(View view) { HostView = view; }
-		public virtual void SetContentView(int layoutResID) { HostView = LayoutInflater.From(Context).Inflate(layoutResID, null); }
-		public View FindViewById(int id) { return HostView?.FindViewById(id); }
-		public T FindViewById<T>(int id) where T : View { return (T)FindViewById(id); }
 		public void SetCancelable(bool flag) { Cancelable = flag; }
-		public void SetCanceledOnTouchOutside(bool cancel) { }
 		protected virtual void OnCreate(Bundle savedInstanceState) { }
 		protected virtual void OnStart() { }
 		protected virtual void OnStop() { }
@@ -268,7 +256,6 @@ namespace Android.App
 			IsShowing = true;
 			lock (DeviceHost.Dialogs) DeviceHost.Dialogs.Add(this);
 			OnStart();
-			ShowEvent?.Invoke(this, EventArgs.Empty);
 		}
 		public virtual void Dismiss()
 		{
@@ -276,15 +263,12 @@ namespace Android.App
 			IsShowing = false;
 			lock (DeviceHost.Dialogs) DeviceHost.Dialogs.Remove(this);
 			OnStop();
-			DismissEvent?.Invoke(this, EventArgs.Empty);
 		}
 		public virtual void Cancel()
 		{
 			if (!IsShowing) return;
-			CancelEvent?.Invoke(this, EventArgs.Empty);
 			Dismiss();
 		}
-		public void Hide() { Dismiss(); }
 		public virtual void OnBackPressed() { if (Cancelable) Cancel(); }
 	}
 
@@ -312,21 +296,13 @@ namespace Android.App
 		{
 			readonly List<Action<AlertDialog>> steps = new List<Action<AlertDialog>>();
 			public Builder(Context context) { Context = context; }
-			public Builder(Context context, int themeResId) : this(context) { }
 			public Context Context { get; }
 			Builder Step(Action<AlertDialog> a) { steps.Add(a); return this; }
 			public Builder SetTitle(string title) { return Step(d => d.SetTitle(title)); }
-			public Builder SetTitle(int titleId) { return Step(d => d.SetTitle(titleId)); }
 			public Builder SetMessage(string message) { return Step(d => d.SetMessage(message)); }
 			public Builder SetCancelable(bool cancelable) { return Step(d => d.SetCancelable(cancelable)); }
-			public Builder SetView(View view) { return Step(d => d.SetContentView(view)); }
 			public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { return Step(d => d.SetButton((int)DialogButtonType.Positive, text, handler)); }
 			public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { return Step(d => d.SetButton((int)DialogButtonType.Negative, text, handler)); }
-			public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) { return Step(d => d.SetButton((int)DialogButtonType.Neutral, text, handler)); }
-			public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler)
-			{
-				return Step(d => { d.HostItems = items.ToList(); d.HostItemClick = i => { handler?.Invoke(d, new DialogClickEventArgs(i)); d.Dismiss(); }; });
-			}
 			public Builder SetAdapter(IListAdapter adapter, EventHandler<DialogClickEventArgs> handler)
 			{
 				return Step(d =>
@@ -347,7 +323,6 @@ namespace Android.App
 				foreach (var s in steps) s(d);
 				return d;
 			}
-			public AlertDialog Show() { var d = Create(); d.Show(); return d; }
 		}
 	}
 
@@ -461,7 +436,6 @@ namespace Android.App
 		public string Id { get; }
 		public string Name { get; set; }
 		public NotificationImportance Importance { get; set; }
-		public string Description { get; set; }
 	}
 
 	public class Notification : Java.Lang.Object, IParcelable
@@ -506,9 +480,6 @@ namespace Android.App
 		internal NotificationManager() { }
 		public void CreateNotificationChannel(NotificationChannel channel) { lock (channels) if (!channels.ContainsKey(channel.Id)) channels[channel.Id] = channel; }
 		public NotificationChannel GetNotificationChannel(string channelId) { lock (channels) { NotificationChannel c; return channels.TryGetValue(channelId, out c) ? c : null; } }
-		public IList<NotificationChannel> NotificationChannels { get { lock (channels) return channels.Values.ToList(); } }
-		public void DeleteNotificationChannel(string channelId) { lock (channels) channels.Remove(channelId); }
-		public bool AreNotificationsEnabled() { return true; }
 		public void Notify(int id, Notification notification) { Notify(null, id, notification); }
 		public void Notify(string tag, int id, Notification notification)
 		{
@@ -524,7 +495,6 @@ namespace Android.App
 		}
 		public void Cancel(int id) { Remove(null, id); }
 		public void Cancel(string tag, int id) { Remove(tag, id); }
-		public void CancelAll() { lock (DeviceHost.Notifications) DeviceHost.Notifications.Clear(); }
 		internal static void Remove(string tag, int id) { lock (DeviceHost.Notifications) DeviceHost.Notifications.RemoveAll(n => n.HostId == id && n.Tag == tag); }
 	}
 }

@@ -59,8 +59,6 @@ namespace Android.Content
 		public virtual Resources.Theme Theme { get { return Resources.Instance.GetTheme(AppManifest.ThemeName); } }
 		public virtual AssetManager Assets { get { return AssetManager.Instance; } }
 		public virtual Java.IO.File CacheDir { get { return Dir("cache"); } }
-		public virtual Java.IO.File FilesDir { get { return Dir("files"); } }
-		public Java.IO.File GetDatabasePath(string name) { return new Java.IO.File(Path.Combine(Dir("databases").Path, name)); }
 		static Java.IO.File Dir(string name)
 		{
 			var p = Path.Combine(DeviceHost.StoragePath, name);
@@ -94,19 +92,10 @@ namespace Android.Content
 
 		public virtual void StartActivity(Intent intent) { DeviceHost.StartActivity(this, intent); }
 		public void StartActivity(Type type) { StartActivity(new Intent(this, type)); }
-		public virtual ComponentName StartService(Intent service)
-		{
-			var type = service.HostComponentType;
-			if (type == null) return null;
-			var s = DeviceHost.CreateService(type);
-			DeviceHost.Post(() => s.OnStartCommand(service, StartCommandFlags.None, 1));
-			return service.Component;
-		}
 		public virtual Permission CheckSelfPermission(string permission)
 		{
 			return DeviceHost.DeniedPermissions.Contains(permission) ? Permission.Denied : Permission.Granted;
 		}
-		public Permission CheckCallingOrSelfPermission(string permission) { return CheckSelfPermission(permission); }
 	}
 
 	public class ContextWrapper : Context
@@ -157,7 +146,6 @@ namespace Android.Content
 		public string Type { get; private set; }
 		public ActivityFlags Flags { get; private set; }
 		public ComponentName Component { get; private set; }
-		public ICollection<string> Categories { get { return categories; } }
 		// The CLR class of the target component (activity or service), when the intent names one.
 		public System.Type HostComponentType { get; private set; }
 		public Bundle Extras { get { return extras == null ? null : new Bundle(extras); } }
@@ -168,7 +156,6 @@ namespace Android.Content
 		public Intent SetType(string type) { Type = type; Data = null; return this; }
 		public Intent SetDataAndType(Uri data, string type) { Data = data; Type = type; return this; }
 		public Intent AddCategory(string category) { if (!categories.Contains(category)) categories.Add(category); return this; }
-		public bool HasCategory(string category) { return categories.Contains(category); }
 		public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
 		public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
 		public Intent SetClass(Context packageContext, System.Type type)
@@ -185,24 +172,16 @@ namespace Android.Content
 		}
 
 		public Intent PutExtra(string name, int value) { X.PutInt(name, value); return this; }
-		public Intent PutExtra(string name, long value) { X.PutLong(name, value); return this; }
 		public Intent PutExtra(string name, string value) { X.PutString(name, value); return this; }
 		public Intent PutExtra(string name, bool value) { X.PutBoolean(name, value); return this; }
 		public Intent PutExtra(string name, double value) { X.PutDouble(name, value); return this; }
 		public Intent PutExtra(string name, string[] value) { X.PutStringArray(name, value); return this; }
 		public Intent PutExtra(string name, IParcelable value) { X.PutParcelable(name, value); return this; }
 		public Intent PutExtra(string name, IParcelable[] value) { X.PutParcelableArray(name, value); return this; }
-		public Intent PutExtras(Bundle extras) { X.PutAll(extras); return this; }
-		public bool HasExtra(string name) { return extras != null && extras.ContainsKey(name); }
-		public void RemoveExtra(string name) { extras?.Remove(name); }
 		public int GetIntExtra(string name, int defaultValue) { return extras == null ? defaultValue : extras.GetInt(name, defaultValue); }
-		public long GetLongExtra(string name, long defaultValue) { return extras == null ? defaultValue : extras.GetLong(name, defaultValue); }
-		public bool GetBooleanExtra(string name, bool defaultValue) { return extras == null ? defaultValue : extras.GetBoolean(name, defaultValue); }
 		public double GetDoubleExtra(string name, double defaultValue) { return extras == null ? defaultValue : extras.GetDouble(name, defaultValue); }
 		public string GetStringExtra(string name) { return extras?.GetString(name); }
-		public string[] GetStringArrayExtra(string name) { return extras?.GetStringArray(name); }
 		public Java.Lang.Object GetParcelableExtra(string name) { return extras?.GetParcelable(name); }
-		public IParcelable[] GetParcelableArrayExtra(string name) { return extras?.GetParcelableArray(name); }
 
 		public static Intent CreateChooser(Intent target, string title)
 		{
@@ -226,8 +205,6 @@ namespace Android.Content
 		public IntentFilter(string action) { actions.Add(action); }
 		public void AddAction(string action) { actions.Add(action); }
 		public bool HasAction(string action) { return actions.Contains(action); }
-		public int CountActions() { return actions.Count; }
-		public string GetAction(int index) { return actions[index]; }
 	}
 
 	public abstract class BroadcastReceiver : Java.Lang.Object
@@ -237,9 +214,6 @@ namespace Android.Content
 
 	public class ContentValues : Java.Lang.Object, IParcelable
 	{
-		readonly Dictionary<string, object> values = new Dictionary<string, object>();
-		public void Put(string key, string value) { values[key] = value; }
-		public object Get(string key) { object v; return values.TryGetValue(key, out v) ? v : null; }
 	}
 
 	public class ContentProviderClient : Java.Lang.Object { }
@@ -269,7 +243,6 @@ namespace Android.Content
 		public Context Context { get; }
 		public IBinder SyncAdapterBinder { get { return binder; } }
 		public abstract void OnPerformSync(Account account, Bundle extras, string authority, ContentProviderClient provider, SyncResult syncResult);
-		public virtual void OnSyncCanceled() { }
 	}
 
 	// The content resolver: files the device picked (file://), and the sync framework that drives the app's sync adapter.
@@ -341,9 +314,7 @@ namespace Android.Content
 			return s;
 		}
 		public static void SetIsSyncable(Account account, string authority, int syncable) { lock (syncs) State(account, authority).Syncable = syncable; }
-		public static int GetIsSyncable(Account account, string authority) { lock (syncs) return State(account, authority).Syncable; }
 		public static void SetSyncAutomatically(Account account, string authority, bool sync) { lock (syncs) State(account, authority).Automatic = sync; }
-		public static bool GetSyncAutomatically(Account account, string authority) { lock (syncs) return State(account, authority).Automatic; }
 		public static void RequestSync(Account account, string authority, Bundle extras)
 		{
 			lock (syncs) State(account, authority).Pending = new Bundle(extras ?? Bundle.Empty);
@@ -353,8 +324,6 @@ namespace Android.Content
 		{
 			lock (syncs) State(account, authority).Pending = null;
 		}
-		public static bool IsSyncActive(Account account, string authority) { lock (syncs) return State(account, authority).Running; }
-		public static bool IsSyncPending(Account account, string authority) { lock (syncs) return State(account, authority).Pending != null; }
 		public static void AddPeriodicSync(Account account, string authority, Bundle extras, long pollFrequency)
 		{
 			lock (syncs)
@@ -377,15 +346,6 @@ namespace Android.Content
 				};
 				s.Periodic = tick;
 				DeviceHost.PostDelayed(tick, pollFrequency * 1000);
-			}
-		}
-		public static void RemovePeriodicSync(Account account, string authority, Bundle extras)
-		{
-			lock (syncs)
-			{
-				var s = State(account, authority);
-				if (s.Periodic != null) DeviceHost.RemoveCallbacks(s.Periodic);
-				s.Periodic = null;
 			}
 		}
 		// The periodic sync the app scheduled, in seconds (0: none).
@@ -535,11 +495,6 @@ namespace Android.Content.Res
 	{
 		internal static readonly AssetManager Instance = new AssetManager();
 		public Stream Open(string fileName) { return File.OpenRead(Path.Combine(DeviceHost.AppBase, "Assets", fileName)); }
-		public string[] List(string path)
-		{
-			var d = Path.Combine(DeviceHost.AppBase, "Assets", path ?? "");
-			return Directory.Exists(d) ? Directory.GetFileSystemEntries(d).Select(Path.GetFileName).ToArray() : new string[0];
-		}
 	}
 
 	public class ColorStateList : Java.Lang.Object, IParcelable
@@ -547,13 +502,6 @@ namespace Android.Content.Res
 		public ColorStateList(int[][] states, int[] colors) { States = states; Colors = colors; }
 		public int[][] States { get; }
 		public int[] Colors { get; }
-		public int DefaultColor { get { return Colors.Length > 0 ? Colors[Colors.Length - 1] : 0; } }
-		public int GetColorForState(int[] stateSet, int defaultColor)
-		{
-			for (var i = 0; i < States.Length; i++)
-				if (States[i].All(s => s < 0 ? !(stateSet ?? new int[0]).Contains(-s) : (stateSet ?? new int[0]).Contains(s))) return Colors[i];
-			return defaultColor;
-		}
 		public static ColorStateList ValueOf(Android.Graphics.Color color) { return new ColorStateList(new[] { new int[0] }, new[] { (int)color }); }
 	}
 
@@ -561,15 +509,11 @@ namespace Android.Content.Res
 	{
 		readonly TypedValue[] values;
 		internal TypedArray(TypedValue[] values) { this.values = values; }
-		public int Length() { return values.Length; }
 		public int GetColor(int index, int defValue)
 		{
 			var v = values[index];
 			return v != null && (v.Type == DataType.IntColorArgb8 || v.Type == DataType.IntColorRgb8) ? v.Data : defValue;
 		}
-		public float GetFloat(int index, float defValue) { var v = values[index]; return v != null && v.Type == DataType.Float ? v.Float : defValue; }
-		public int GetResourceId(int index, int defValue) { var v = values[index]; return v != null && v.ResourceId != 0 ? v.ResourceId : defValue; }
-		public void Recycle() { }
 	}
 
 	public class Resources : Java.Lang.Object
@@ -583,16 +527,6 @@ namespace Android.Content.Res
 			if (s == null) throw new NotFoundException("String resource ID #0x" + id.ToString("x"));
 			return s;
 		}
-		public string GetResourceEntryName(int id)
-		{
-			foreach (var kind in new[] { "Id", "Layout", "Drawable", "String", "Menu", "Attribute", "Style", "Raw", "Animation", "Xml", "Color" })
-			{
-				var n = DeviceHost.NameOf(kind, id);
-				if (n != null) return n;
-			}
-			throw new NotFoundException("Unable to find resource ID #0x" + id.ToString("x"));
-		}
-		public Theme NewTheme() { return new Theme(null); }
 		internal Theme GetTheme(string styleName) { return new Theme(styleName); }
 
 		public class NotFoundException : Android.Util.AndroidException
@@ -604,8 +538,7 @@ namespace Android.Content.Res
 		public class Theme : Java.Lang.Object
 		{
 			internal Theme(string styleName) { StyleName = styleName; }
-			public string StyleName { get; private set; }
-			public void ApplyStyle(int resId, bool force) { StyleName = DeviceHost.NameOf("Style", resId)?.Replace('_', '.') ?? StyleName; }
+			public string StyleName { get; }
 			public bool ResolveAttribute(int resid, TypedValue outValue, bool resolveRefs)
 			{
 				var name = DeviceHost.NameOf("Attribute", resid);
@@ -664,8 +597,5 @@ namespace Android.Accounts
 				return true;
 			}
 		}
-		public bool RemoveAccountExplicitly(Account account) { lock (accounts) return accounts.Remove(account); }
-		public Account[] GetAccounts() { lock (accounts) return accounts.ToArray(); }
-		public Account[] GetAccountsByType(string type) { lock (accounts) return accounts.Where(a => a.Type == type).ToArray(); }
 	}
 }

@@ -44,7 +44,6 @@ namespace Android.Locations
 	{
 		public const string GpsProvider = "gps", NetworkProvider = "network", PassiveProvider = "passive";
 		static readonly List<(string Provider, ILocationListener Listener)> listeners = new List<(string, ILocationListener)>();
-		static readonly Dictionary<string, Location> last = new Dictionary<string, Location>();
 		// Providers switched on (the device may switch them off).
 		public static HashSet<string> HostEnabledProviders { get; } = new HashSet<string> { GpsProvider, NetworkProvider };
 		internal LocationManager() { }
@@ -57,7 +56,6 @@ namespace Android.Locations
 			var list = acc == Accuracy.Fine ? new List<string> { GpsProvider } : new List<string> { GpsProvider, NetworkProvider };
 			return enabledOnly ? list.Where(IsProviderEnabled).ToList() : list;
 		}
-		public IList<string> GetProviders(bool enabledOnly) { return GetProviders(null, enabledOnly); }
 		public string GetBestProvider(Criteria criteria, bool enabledOnly) { return GetProviders(criteria, enabledOnly).FirstOrDefault(); }
 		public void RequestLocationUpdates(string provider, long minTime, float minDistance, ILocationListener listener)
 		{
@@ -67,7 +65,6 @@ namespace Android.Locations
 			lock (listeners) if (!listeners.Contains((provider, listener))) listeners.Add((provider, listener));
 		}
 		public void RemoveUpdates(ILocationListener listener) { lock (listeners) listeners.RemoveAll(l => l.Listener == listener); }
-		public Location GetLastKnownLocation(string provider) { lock (listeners) { Location l; return last.TryGetValue(provider, out l) ? l : null; } }
 
 		internal static void Deliver(double lat, double lon, float accuracy)
 		{
@@ -75,7 +72,6 @@ namespace Android.Locations
 			foreach (var provider in new[] { GpsProvider, NetworkProvider }.Where(p => HostEnabledProviders.Contains(p)))
 			{
 				var fix = new Location(provider) { Latitude = lat, Longitude = lon, Accuracy = provider == GpsProvider ? accuracy : Math.Max(accuracy, 20f), Time = time };
-				lock (listeners) last[provider] = fix;
 				DeviceHost.Post(() =>
 				{
 					List<ILocationListener> targets;
@@ -114,8 +110,6 @@ namespace Android.Media
 			lock (HostPlayed) HostPlayed.Add(HostSound);
 			DeviceHost.Post(() => { if (!IsPlaying) return; IsPlaying = false; Completion?.Invoke(this, EventArgs.Empty); });
 		}
-		public void Stop() { IsPlaying = false; }
-		public void Release() { IsPlaying = false; Dispose(); }
 
 		public class ErrorEventArgs : EventArgs
 		{

@@ -16,10 +16,23 @@ namespace Android.Stubs
 	{
 		static string storage, appBase;
 		static Assembly appAssembly;
+		// Also the app's home: MyDocuments (Personal) is StoragePath/files and LocalApplicationData files/.local/share, as on Android.
 		public static string StoragePath
 		{
-			get { if (storage == null) storage = Path.Combine(Path.GetTempPath(), "android-device"); Directory.CreateDirectory(storage); return storage; }
-			set { storage = value; }
+			get { if (storage == null) StoragePath = Path.Combine(Path.GetTempPath(), "android-device"); return storage; }
+			set
+			{
+				storage = Path.GetFullPath(value);
+				var files = Path.Combine(storage, "files");
+				var config = Path.Combine(files, ".config");
+				var data = Path.Combine(files, ".local", "share");
+				Directory.CreateDirectory(config);
+				Directory.CreateDirectory(data);
+				File.WriteAllText(Path.Combine(config, "user-dirs.dirs"), "XDG_DOCUMENTS_DIR=\"" + files + "\"\n");
+				Environment.SetEnvironmentVariable("HOME", files);
+				Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+				Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+			}
 		}
 		public static string AppBase { get { return appBase ?? System.AppContext.BaseDirectory; } set { appBase = value; } }
 		public static Assembly AppAssembly
@@ -27,8 +40,9 @@ namespace Android.Stubs
 			get
 			{
 				if (appAssembly == null)
-					appAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "LanlaNia.MobileApp.Droid")
-						?? AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => ResourceClassOf(a) != null);
+					appAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => ResourceClassOf(a) != null)
+						?? Assembly.GetEntryAssembly()?.GetReferencedAssemblies().Select(n => { try { return Assembly.Load(n); } catch { return null; } }).FirstOrDefault(a => ResourceClassOf(a) != null)
+						?? Directory.GetFiles(System.AppContext.BaseDirectory, "*.dll").Select(f => { try { return Assembly.LoadFrom(f); } catch { return null; } }).FirstOrDefault(a => ResourceClassOf(a) != null);
 				return appAssembly;
 			}
 			set { appAssembly = value; resourceClass = null; }
@@ -57,6 +71,11 @@ namespace Android.Stubs
 				var f = t.GetField(name, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
 				if (f != null && f.FieldType == typeof(int)) return (int)f.GetValue(null);
 			}
+			// "@android:layout/simple_list_item_1" -> SimpleListItem1
+			var n = name.Replace("_", "").Replace(".", "");
+			foreach (var t in KindClasses(kind))
+				foreach (var f in t.GetFields(BindingFlags.Public | BindingFlags.Static))
+					if (f.FieldType == typeof(int) && string.Equals(f.Name.Replace("_", ""), n, StringComparison.OrdinalIgnoreCase)) return (int)f.GetValue(null);
 			return 0;
 		}
 		public static string NameOf(string kind, int id)
@@ -147,7 +166,7 @@ namespace Android.Stubs
 			ThreadPool.QueueUserWorkItem(_ =>
 			{
 				try { a(); }
-				catch (Exception e) { UnhandledException?.Invoke(e); }
+				catch (Exception e) { if (UnhandledException != null) UnhandledException(e); else Android.Util.Log.Error("AndroidRuntime", "FATAL EXCEPTION in background work: " + e); }
 				finally { Interlocked.Decrement(ref background); Touch(); lock (gate) Monitor.PulseAll(gate); }
 			});
 		}
@@ -179,6 +198,8 @@ namespace Android.Stubs
 			while ((i = TakeDue()) != null) { RunItem(i); any = true; }
 			return any;
 		}
+		// Async void methods started on the UI loop and not yet finished (awaiting I/O, or a user answer).
+		public static int PendingOperations { get { return Volatile.Read(ref operations); } }
 		public static bool IsIdle
 		{
 			get
@@ -187,14 +208,19 @@ namespace Android.Stubs
 					return !queue.Any(i => i.Due <= Now) && Volatile.Read(ref background) == 0 && Volatile.Read(ref operations) == 0;
 			}
 		}
-		public static int QuietMs = 60;
+		// Idle: no due UI work, no background work, and quiet for QuietMs; an unfinished async void method
+		// (operation) is waited for until nothing at all has happened for OperationQuietMs.
+		public static int QuietMs = 60, OperationQuietMs = 2000;
 		public static bool RunUntilIdle(int timeoutMs = 30000)
 		{
 			var end = Now + timeoutMs;
 			while (Now < end)
 			{
 				if (IsUiThread || uiThread == null) RunPending();
-				if (IsIdle && Now - Interlocked.Read(ref lastActivity) >= QuietMs) return true;
+				var quiet = Now - Interlocked.Read(ref lastActivity);
+				bool due;
+				lock (gate) due = queue.Any(i => i.Due <= Now);
+				if (!due && Volatile.Read(ref background) == 0 && quiet >= (Volatile.Read(ref operations) == 0 ? QuietMs : OperationQuietMs)) return true;
 				lock (gate) Monitor.Wait(gate, 10);
 			}
 			return false;
@@ -223,7 +249,8 @@ namespace Android.Stubs
 		public static Activity TopActivity { get { return Activities.Count > 0 ? Activities[Activities.Count - 1] : null; } }
 		public static void StartActivity(Context from, Intent intent, int requestCode = -1)
 		{
-			Post(() => ActivityStack.Launch(from, intent, requestCode));
+			var type = ActivityStack.Resolve(intent);
+			Post(() => ActivityStack.Launch(from, intent, type, requestCode));
 		}
 		public static void Finish(Activity a) { Post(() => ActivityStack.Destroy(a, true)); }
 
@@ -246,16 +273,17 @@ namespace Android.Stubs
 		}
 		// Permissions the device denies (by name, e.g. "android.permission.CAMERA"); everything else is granted.
 		public static HashSet<string> DeniedPermissions { get; } = new HashSet<string>();
-		// Push: deliver a message (data) or a new token to Plugin.FirebasePushNotification.
-		public static void Push(IDictionary<string, object> data) { Plugin.FirebasePushNotification.FirebasePushNotificationManager.Deliver(data); }
+		// Push: deliver a message (data; false when the app is not registered for push) or a new token to Plugin.FirebasePushNotification.
+		public static bool Push(IDictionary<string, object> data) { return Plugin.FirebasePushNotification.FirebasePushNotificationManager.Deliver(data); }
 		public static void PushToken(string token) { Plugin.FirebasePushNotification.FirebasePushNotificationManager.DeliverToken(token); }
-		// Picker (Plugin.Media and file pickers): the open request waiting for a path, answered by Pick.
+		// Picker (Plugin.Media camera, file pickers): the open request ("photo", "file <mime>") waiting for an existing file, answered by Pick.
 		public static Action<string> PendingPick;
 		public static string PendingPickKind;
 		public static bool Pick(string path)
 		{
 			var p = PendingPick;
-			if (p == null) return false;
+			if (p == null || !File.Exists(path)) return false;
+			path = Path.GetFullPath(path);
 			PendingPick = null; PendingPickKind = null;
 			Post(() => p(path));
 			return true;

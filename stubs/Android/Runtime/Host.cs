@@ -34,6 +34,7 @@ namespace Android.Stubs
 		public static Application Boot(bool launch = true)
 		{
 			if (uiThread == null) Start();
+			Directory.CreateDirectory(StoragePath);
 			var appType = AppTypes.FirstOrDefault(t => typeof(Application).IsAssignableFrom(t) && t.GetCustomAttribute<ApplicationAttribute>() != null);
 			var app = appType == null ? new Application() : (Application)Activator.CreateInstance(appType, IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
 			foreach (var t in AppTypes.Where(t => typeof(ContentProvider).IsAssignableFrom(t) && !t.IsAbstract))
@@ -152,18 +153,21 @@ namespace Android.Stubs
 	{
 		static List<Activity> Stack { get { return DeviceHost.Activities; } }
 
-		public static void Launch(Context from, Intent intent, int requestCode)
+		// The activity class an intent starts (another app's screen: ExternalActivity); throws as startActivity does when none.
+		public static Type Resolve(Intent intent)
+		{
+			var type = intent.HostComponentType;
+			if (type == null && intent.Component != null && intent.Component.PackageName == AppManifest.PackageName) type = DeviceHost.FindAppType(intent.Component.ClassName);
+			if (type != null) return type;
+			if (intent.Component != null || intent.Action == null || !Android.Content.PM.PackageManager.HostExternalActions.Contains(intent.Action))
+				throw new ActivityNotFoundException("No Activity found to handle " + intent);
+			return typeof(ExternalActivity);
+		}
+
+		public static void Launch(Context from, Intent intent, Type type, int requestCode)
 		{
 			var caller = from as Activity ?? (from as ContextWrapper)?.BaseContext as Activity;
 			if (caller != null && (caller.IsFinishing || caller.IsDestroyed) && requestCode >= 0) caller = null;
-			var type = intent.HostComponentType;
-			if (type == null && intent.Component != null && intent.Component.PackageName == AppManifest.PackageName) type = DeviceHost.FindAppType(intent.Component.ClassName);
-			if (type == null)
-			{
-				if (intent.Component != null || intent.Action == null || !Android.Content.PM.PackageManager.HostExternalActions.Contains(intent.Action))
-					throw new ActivityNotFoundException("No Activity found to handle " + intent);
-				type = typeof(ExternalActivity);
-			}
 			var attr = type.GetCustomAttribute<ActivityAttribute>();
 			var top = DeviceHost.TopActivity;
 			var flags = intent.Flags;

@@ -46,7 +46,6 @@ namespace Java.Lang
 				return (ns.Length > 0 ? ns.ToLowerInvariant() + "." : "") + Type.Name;
 			}
 		}
-		public string SimpleName { get { return Type.Name; } }
 	}
 
 	public class Throwable : System.Exception, IJavaObject

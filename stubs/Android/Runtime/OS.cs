@@ -22,12 +22,6 @@ namespace Android.Runtime
 	[AttributeUsage(AttributeTargets.All)]
 	public sealed class GeneratedEnumAttribute : Attribute { }
 
-	[AttributeUsage(AttributeTargets.All)]
-	public sealed class PreserveAttribute : Attribute
-	{
-		public bool AllMembers { get; set; }
-	}
-
 	public static class ResourceIdManager
 	{
 		public static void UpdateIdValues() { }
@@ -43,7 +37,6 @@ namespace Android.OS
 		public static string Device { get; set; } = "standin";
 		public static string Model { get; set; } = "Stand-in Phone";
 		public static string Manufacturer { get; set; } = "Generic";
-		public static string Brand { get { return Manufacturer; } }
 
 		public class VERSION : Java.Lang.Object
 		{
@@ -71,12 +64,8 @@ namespace Android.OS
 		public Bundle() { }
 		public Bundle(Bundle b) { if (b != null) PutAll(b); }
 		public static Bundle Empty { get; } = new Bundle();
-		public int Size() { return map.Count; }
-		public bool IsEmpty { get { return map.Count == 0; } }
-		public ICollection<string> KeySet() { return map.Keys.ToList(); }
 		public bool ContainsKey(string key) { return key != null && map.ContainsKey(key); }
 		public void Remove(string key) { map.Remove(key); }
-		public void Clear() { map.Clear(); }
 		public void PutAll(Bundle b) { foreach (var kv in b.map) map[kv.Key] = kv.Value; }
 		public object Get(string key) { object v; return key != null && map.TryGetValue(key, out v) ? v : null; }
 		void Put(string key, object value)
@@ -87,21 +76,16 @@ namespace Android.OS
 		T Get<T>(string key, T def) { return Get(key) is T v ? v : def; }
 		public void PutBoolean(string key, bool value) { Put(key, value); }
 		public void PutInt(string key, int value) { Put(key, value); }
-		public void PutLong(string key, long value) { Put(key, value); }
-		public void PutFloat(string key, float value) { Put(key, value); }
 		public void PutDouble(string key, double value) { Put(key, value); }
 		public void PutString(string key, string value) { Put(key, value); }
 		public void PutStringArray(string key, string[] value) { Put(key, value); }
 		public void PutFloatArray(string key, float[] value) { Put(key, value); }
 		public void PutParcelable(string key, IParcelable value) { Put(key, value); }
 		public void PutParcelableArray(string key, IParcelable[] value) { Put(key, value); }
-		public void PutBundle(string key, Bundle value) { Put(key, value); }
 		public bool GetBoolean(string key) { return Get(key, false); }
 		public bool GetBoolean(string key, bool defaultValue) { return Get(key, defaultValue); }
 		public int GetInt(string key) { return Get(key, 0); }
 		public int GetInt(string key, int defaultValue) { return Get(key, defaultValue); }
-		public long GetLong(string key, long defaultValue = 0) { return Get(key, defaultValue); }
-		public float GetFloat(string key, float defaultValue = 0) { return Get(key, defaultValue); }
 		public double GetDouble(string key, double defaultValue = 0) { return Get(key, defaultValue); }
 		public string GetString(string key) { return Get<string>(key, null); }
 		public string GetString(string key, string defaultValue) { return Get(key) as string ?? defaultValue; }
@@ -109,7 +93,6 @@ namespace Android.OS
 		public float[] GetFloatArray(string key) { return Get<float[]>(key, null); }
 		public Java.Lang.Object GetParcelable(string key) { return Get(key) as Java.Lang.Object; }
 		public IParcelable[] GetParcelableArray(string key) { return Get<IParcelable[]>(key, null); }
-		public Bundle GetBundle(string key) { return Get<Bundle>(key, null); }
 		public override string ToString() { return "Bundle[" + string.Join(", ", map.Select(kv => kv.Key + "=" + kv.Value)) + "]"; }
 	}
 
@@ -117,21 +100,14 @@ namespace Android.OS
 	{
 		Looper() { }
 		public static Looper MainLooper { get; } = new Looper();
-		public static Looper MyLooper() { return DeviceHost.IsUiThread ? MainLooper : null; }
-		public static void Prepare() { }
-		public bool IsCurrentThread { get { return DeviceHost.IsUiThread; } }
 	}
 
 	public sealed class Message : Java.Lang.Object
 	{
 		Bundle data;
 		public int What { get; set; }
-		public int Arg1 { get; set; }
-		public int Arg2 { get; set; }
 		public Java.Lang.Object Obj { get; set; }
 		public Bundle Data { get { return data ?? (data = new Bundle()); } set { data = value; } }
-		public Handler Target { get; set; }
-		public static Message Obtain() { return new Message(); }
 	}
 
 	public class Handler : Java.Lang.Object
@@ -148,10 +124,8 @@ namespace Android.OS
 		public void RemoveCallbacks(Action action) { DeviceHost.RemoveCallbacks(action); }
 		public bool SendEmptyMessage(int what) { return SendMessageDelayed(new Message { What = what }, 0); }
 		public bool SendMessage(Message msg) { return SendMessageDelayed(msg, 0); }
-		public bool SendEmptyMessageDelayed(int what, long delayMillis) { return SendMessageDelayed(new Message { What = what }, delayMillis); }
 		public bool SendMessageDelayed(Message msg, long delayMillis)
 		{
-			msg.Target = this;
 			DeviceHost.PostDelayed(() => HandleMessage(msg), delayMillis);
 			return true;
 		}
@@ -169,11 +143,7 @@ namespace Android.Util
 	{
 		public float Density { get; set; } = 1f;
 		public float ScaledDensity { get; set; } = 1f;
-		public int DensityDpi { get; set; } = 160;
-		public int WidthPixels { get; set; } = 1080;
-		public int HeightPixels { get; set; } = 1920;
 		public float Xdpi { get; set; } = 160f;
-		public float Ydpi { get; set; } = 160f;
 	}
 
 	public class TypedValue : Java.Lang.Object
@@ -210,9 +180,7 @@ namespace Android.Util
 			return line.Length;
 		}
 		public static int Error(string tag, string msg) { return Println('E', tag, msg); }
-		public static int Warn(string tag, string msg) { return Println('W', tag, msg); }
 		public static int Info(string tag, string msg) { return Println('I', tag, msg); }
-		public static int Debug(string tag, string msg) { return Println('D', tag, msg); }
 	}
 }
 
@@ -232,8 +200,6 @@ namespace Android.Net
 		public string Scheme { get { var i = SchemeEnd; return i > 0 ? text.Substring(0, i) : null; } }
 		public bool IsHierarchical { get { return SchemeEnd < 0 || text.Substring(SchemeEnd + 1).StartsWith("/"); } }
 		string Rest { get { var r = text.Substring(SchemeEnd + 1); var h = r.IndexOf('#'); return h >= 0 ? r.Substring(0, h) : r; } }
-		public string SchemeSpecificPart { get { return System.Uri.UnescapeDataString(Rest); } }
-		public string Fragment { get { var h = text.IndexOf('#'); return h >= 0 ? System.Uri.UnescapeDataString(text.Substring(h + 1)) : null; } }
 		public string Authority
 		{
 			get
@@ -244,7 +210,6 @@ namespace Android.Net
 				return e < 0 ? r.Substring(2) : r.Substring(2, e - 2);
 			}
 		}
-		public string Host { get { var a = Authority; return a?.Split(':')[0]; } }
 		public string Path
 		{
 			get
@@ -255,19 +220,6 @@ namespace Android.Net
 				var q = r.IndexOf('?');
 				return System.Uri.UnescapeDataString(q >= 0 ? r.Substring(0, q) : r);
 			}
-		}
-		public string Query { get { var r = Rest; var q = r.IndexOf('?'); return IsHierarchical && q >= 0 ? System.Uri.UnescapeDataString(r.Substring(q + 1)) : null; } }
-		public string LastPathSegment { get { var p = Path?.TrimEnd('/'); return string.IsNullOrEmpty(p) ? null : p.Substring(p.LastIndexOf('/') + 1); } }
-		public string GetQueryParameter(string key)
-		{
-			var q = Rest; var i = q.IndexOf('?');
-			if (i < 0) return null;
-			foreach (var part in q.Substring(i + 1).Split('&'))
-			{
-				var kv = part.Split(new[] { '=' }, 2);
-				if (System.Uri.UnescapeDataString(kv[0]) == key) return kv.Length > 1 ? System.Uri.UnescapeDataString(kv[1].Replace('+', ' ')) : "";
-			}
-			return null;
 		}
 		public override string ToString() { return text; }
 		public override bool Equals(object o) { return o is Uri u && u.text == text; }
@@ -286,7 +238,6 @@ namespace Android.Provider
 	public class MediaStore : Java.Lang.Object
 	{
 		public const string ActionImageCapture = "android.media.action.IMAGE_CAPTURE";
-		public const string ExtraOutput = "output";
 	}
 
 	public class Settings : Java.Lang.Object
@@ -314,7 +265,6 @@ namespace Android.Database
 		string GetString(int columnIndex);
 		long GetLong(int columnIndex);
 		bool MoveToFirst();
-		bool MoveToNext();
 		void Close();
 	}
 
@@ -335,7 +285,6 @@ namespace Android.Database
 		public string GetString(int columnIndex) { return Cell(columnIndex)?.ToString(); }
 		public long GetLong(int columnIndex) { return Convert.ToInt64(Cell(columnIndex) ?? 0L); }
 		public bool MoveToFirst() { pos = 0; return rows.Count > 0; }
-		public bool MoveToNext() { pos++; return pos < rows.Count; }
 		public void Close() { Dispose(); }
 	}
 }

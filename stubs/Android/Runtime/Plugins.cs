@@ -50,7 +50,6 @@ namespace Xamarin.Essentials
 
 	public static class Platform
 	{
-		public static Activity CurrentActivity { get { return DeviceHost.TopActivity; } }
 		public static void Init(Activity activity, Bundle bundle) { }
 		public static void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) { }
 	}
@@ -81,7 +80,6 @@ namespace Xamarin.Essentials
 		{
 			lock (gate) { var d = Read(); var r = d.Remove(key); if (r) Write(d); return r; }
 		}
-		public static void RemoveAll() { lock (gate) Write(new Dictionary<string, string>()); }
 	}
 }
 
@@ -171,8 +169,6 @@ namespace Plugin.Media
 	{
 		bool IsCameraAvailable { get; }
 		bool IsTakePhotoSupported { get; }
-		bool IsPickPhotoSupported { get; }
-		Task<bool> Initialize();
 	}
 
 	public static class CrossMedia
@@ -181,8 +177,6 @@ namespace Plugin.Media
 		{
 			public bool IsCameraAvailable { get { return PackageManager.HostFeatures.Contains(PackageManager.FeatureCamera); } }
 			public bool IsTakePhotoSupported { get { return true; } }
-			public bool IsPickPhotoSupported { get { return true; } }
-			public Task<bool> Initialize() { return Task.FromResult(true); }
 		}
 		public static IMedia Current { get; } = new Media();
 	}
@@ -196,7 +190,6 @@ namespace Plugin.Media
 			base.OnCreate(savedInstanceState);
 			var action = Intent.GetStringExtra("action") ?? Android.Provider.MediaStore.ActionImageCapture;
 			var target = Intent.GetStringExtra("path");
-			Title = "Camera";
 			DeviceHost.WaitForPick(this, action == Android.Provider.MediaStore.ActionImageCapture ? "photo" : "media", picked =>
 			{
 				var path = target ?? picked;
