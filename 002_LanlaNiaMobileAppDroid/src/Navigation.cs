@@ -676,6 +676,7 @@ namespace LanlaNia.MobileApp.Droid
                 }
                 finally
                 {
+                    cancellationTokenSource = null;
                     loginButton.Enabled = emailLayout.Enabled = passwordLayout.Enabled = true;
                     this.AllowBack = allowBackBackup;
                 }
