@@ -187,13 +187,14 @@ namespace LanlaNia.MobileApp.Droid
             string toastText = null;
             if (Xamarin.Essentials.Connectivity.NetworkAccess == Xamarin.Essentials.NetworkAccess.Internet)
             {
+                refresher.Enabled = true;
                 if (AppContext.UpdateURL != null)
                 {
                     bannerView.SetBackgroundColor(Color.ForestGreen);
                     bannerView.Text = Properties.Res.NeedUpdate;
                     bannerView.Visibility = ViewStates.Visible;
-                    // Click is added each time an update is reported, so repeated calls can attach
-                    // OpenStore more than once; the offline branch removes it.
+                    // Removing first keeps repeated updates from stacking click handlers.
+                    bannerView.Click -= OpenStore;
                     bannerView.Click += OpenStore;
                 }
                 else
