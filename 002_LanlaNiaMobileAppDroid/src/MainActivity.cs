@@ -639,8 +639,9 @@ namespace LanlaNia.MobileApp.Droid
 		protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
 		{
 			base.OnActivityResult(requestCode, resultCode, data);
-			// Only successful results trigger work.
-			if (resultCode != Result.Ok)
+			// Only successful results trigger work, but for the simple task, which has sent its scans
+			// even when it is left with back.
+			if (resultCode != Result.Ok && requestCode != SIMPLE_TASK_REQUEST)
 				return;
 			switch (requestCode)
 			{
