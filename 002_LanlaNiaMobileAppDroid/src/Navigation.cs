@@ -909,6 +909,7 @@ namespace LanlaNia.MobileApp.Droid
             {
                 progressLabel.Text = Res.ErrorUnpairing;
                 retryButton.Visibility = ViewStates.Visible;
+                this.AllowBack = true;
             }
         }
     }
