@@ -86,6 +86,8 @@ static class Program
 			case "longtap": Tap(Find(rest), true); break;
 			case "type": TypeText(rest); break;
 			case "back": DeviceHost.Back(); break;
+			case "rotate": DeviceHost.Rotate(); break;
+			case "locale": File.WriteAllText(Path.Combine(DeviceHost.StoragePath, "locale"), rest); break;
 			case "up": if (!(DeviceHost.TopActivity is AppCompatActivity a && a.HostUp())) throw Fail("no up button"); break;
 			case "drawer": Drawer(); break;
 			case "menu": Menu(rest); break;
@@ -108,6 +110,11 @@ static class Program
 			case "token": DeviceHost.PushToken(rest); break;
 			case "online": DeviceHost.Online = true; break;
 			case "offline": DeviceHost.Online = false; break;
+			case "sync": DeviceHost.RunPeriodicSyncs(); break;
+			case "deny": case "grant":
+				var permission = rest.Contains('.') ? rest : "android.permission." + rest.ToUpperInvariant();
+				if (cmd == "deny") DeviceHost.DeniedPermissions.Add(permission); else DeviceHost.DeniedPermissions.Remove(permission);
+				break;
 			case "notifications":
 				List<Notification> ns;
 				lock (DeviceHost.Notifications) ns = DeviceHost.Notifications.ToList();
@@ -365,7 +372,7 @@ static class Program
 			for (var i = 0; i < list.ChildCount; i++)
 			{
 				var row = Walk(list.GetChildAt(i)).ToList();
-				var texts = row.OfType<TextView>().Where(t => !(t is EditText || t is ICheckable || t is Button) && t.Text.Length > 0).Select(t => t.Text.Replace("\n", "\\n"));
+				var texts = row.OfType<TextView>().Where(t => !(t is EditText || t is ICheckable || t is Button) && t.Text.Length > 0).Select(t => t.Text.Replace("\r", "").Replace("\n", "\\n"));
 				var inputs = row.Where(o => o is EditText || o is ICheckable || o is Button || (o is ImageButton && IdName(o) != null) || o is SearchView || o is Xamarin.Controls.SignaturePadCanvasView)
 					.Select(o => " [" + Line(o) + "]");
 				Console.WriteLine(indent + "  row " + (i + 1) + ": " + string.Join(" | ", texts) + string.Concat(inputs));

@@ -30,6 +30,7 @@ namespace LanlaNia.Tests
 
 		// The phone's storage survives between runs of the same Phone, as it does across restarts.
 		readonly string storage = Directory.CreateTempSubdirectory("lanlania-device-").FullName;
+		internal string Storage => storage;
 
 		internal async Task<string> Run(params string[] commands)
 		{

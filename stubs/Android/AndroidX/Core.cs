@@ -104,13 +104,24 @@ namespace AndroidX.Core.Content
 		public static Permission CheckSelfPermission(Context context, string permission) { return context.CheckSelfPermission(permission); }
 	}
 
-	// Files are shared as content://{authority}/root/{absolute path}, as a provider declared with <root-path name="root" path=""/> does.
+	// As FileProvider does: the manifest's <provider> of that authority names its paths resource (res/xml); a file under one of those roots is shared as content://{authority}/{root name}/{path under the root}.
 	public class FileProvider : Java.Lang.Object
 	{
 		public static Android.Net.Uri GetUriForFile(Context context, string authority, Java.IO.File file)
 		{
-			var path = string.Join("/", file.AbsolutePath.Split('/').Select(System.Uri.EscapeDataString));
-			return Android.Net.Uri.Parse("content://" + authority + "/root" + path);
+			var paths = AppManifest.ProviderMetaData(authority, "android.support.FILE_PROVIDER_PATHS") ?? throw new Java.Lang.IllegalArgumentException("Couldn't find meta-data for provider with authority " + authority);
+			var xml = DeviceHost.ResourceFile("xml", paths.Substring(paths.IndexOf('/') + 1)) ?? throw new Java.Lang.IllegalArgumentException("Missing " + paths);
+			var full = System.IO.Path.GetFullPath(file.AbsolutePath);
+			foreach (var e in System.Xml.Linq.XDocument.Load(xml).Root.Elements())
+			{
+				var top = e.Name.LocalName == "cache-path" ? context.CacheDir.AbsolutePath : e.Name.LocalName == "files-path" ? System.IO.Path.Combine(DeviceHost.StoragePath, "files") : e.Name.LocalName == "root-path" ? "/" : null;
+				if (top == null) continue;
+				var root = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(System.IO.Path.Combine(top, (string)e.Attribute("path") ?? "")));
+				if (!full.StartsWith(root + "/")) continue;
+				var rest = string.Join("/", full.Substring(root.Length + 1).Split('/').Select(System.Uri.EscapeDataString));
+				return Android.Net.Uri.Parse("content://" + authority + "/" + System.Uri.EscapeDataString((string)e.Attribute("name")) + "/" + rest);
+			}
+			throw new Java.Lang.IllegalArgumentException("Failed to find configured root that contains " + full);
 		}
 	}
 }

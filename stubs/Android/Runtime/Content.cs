@@ -306,12 +306,27 @@ namespace Android.Content
 			public Action Periodic;
 		}
 		static readonly Dictionary<(Account, string), SyncState> syncs = new Dictionary<(Account, string), SyncState>();
-		static bool listening;
+		static bool listening, restored;
 		static SyncState State(Account account, string authority)
 		{
+			RestorePeriodicSyncs();
 			SyncState s;
 			if (!syncs.TryGetValue((account, authority), out s)) syncs[(account, authority)] = s = new SyncState();
 			return s;
+		}
+		// Periodic syncs outlive the app, as Android's sync manager keeps them: a line "account name, type, authority, seconds" each, under the device's storage (their extras are not kept).
+		static string PeriodicFile { get { return Path.Combine(DeviceHost.StoragePath, "periodic_syncs"); } }
+		static void RestorePeriodicSyncs()
+		{
+			if (restored) return;
+			restored = true;
+			if (!File.Exists(PeriodicFile)) return;
+			foreach (var f in File.ReadAllLines(PeriodicFile).Select(l => l.Split('\t')))
+				if (f.Length == 4 && long.TryParse(f[3], out var seconds)) AddPeriodicSync(new Account(f[0], f[1]), f[2], Bundle.Empty, seconds);
+		}
+		static void SavePeriodicSyncs()
+		{
+			File.WriteAllLines(PeriodicFile, syncs.Where(kv => kv.Value.Periodic != null).Select(kv => string.Join("\t", kv.Key.Item1.Name, kv.Key.Item1.Type, kv.Key.Item2, kv.Value.PeriodSeconds)));
 		}
 		public static void SetIsSyncable(Account account, string authority, int syncable) { lock (syncs) State(account, authority).Syncable = syncable; }
 		public static void SetSyncAutomatically(Account account, string authority, bool sync) { lock (syncs) State(account, authority).Automatic = sync; }
@@ -346,6 +361,7 @@ namespace Android.Content
 				};
 				s.Periodic = tick;
 				DeviceHost.PostDelayed(tick, pollFrequency * 1000);
+				SavePeriodicSyncs();
 			}
 		}
 		// The periodic sync the app scheduled, in seconds (0: none).
@@ -353,7 +369,11 @@ namespace Android.Content
 		// Runs every scheduled periodic sync now (the device's "time passes").
 		public static void HostRunPeriodicSyncs()
 		{
-			lock (syncs) foreach (var s in syncs.Values) if (s.Periodic != null && s.Automatic && s.Pending == null) s.Pending = new Bundle(Bundle.Empty);
+			lock (syncs)
+			{
+				RestorePeriodicSyncs();
+				foreach (var s in syncs.Values) if (s.Periodic != null && s.Automatic && s.Pending == null) s.Pending = new Bundle(Bundle.Empty);
+			}
 			Pump();
 		}
 

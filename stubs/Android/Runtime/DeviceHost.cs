@@ -170,6 +170,9 @@ namespace Android.Stubs
 				finally { Interlocked.Decrement(ref background); Touch(); lock (gate) Monitor.PulseAll(gate); }
 			});
 		}
+		// Work in flight off the UI loop that is not a thread of its own (an HTTP request): the device is not idle until it ends.
+		internal static void BackgroundStarted() { Interlocked.Increment(ref background); Touch(); }
+		internal static void BackgroundEnded() { Interlocked.Decrement(ref background); Touch(); lock (gate) Monitor.PulseAll(gate); }
 		public static event Action<Exception> UnhandledException;
 
 		static Item TakeDue()

@@ -35,6 +35,13 @@ namespace Android.Stubs
 		{
 			if (uiThread == null) Start();
 			Directory.CreateDirectory(StoragePath);
+			// The phone's language and country ("de_DE", set by the device), kept in its storage.
+			var locale = Path.Combine(StoragePath, "locale");
+			if (File.Exists(locale))
+			{
+				var l = File.ReadAllText(locale).Trim().Split('_');
+				Java.Util.Locale.Default = new Java.Util.Locale(l[0], l.Length > 1 ? l[1] : "");
+			}
 			var appType = AppTypes.FirstOrDefault(t => typeof(Application).IsAssignableFrom(t) && t.GetCustomAttribute<ApplicationAttribute>() != null);
 			var app = appType == null ? new Application() : (Application)Activator.CreateInstance(appType, IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
 			foreach (var t in AppTypes.Where(t => typeof(ContentProvider).IsAssignableFrom(t) && !t.IsAbstract))
@@ -348,6 +355,12 @@ namespace Android.Stubs
 			var l = activity.GetCustomAttribute<ActivityAttribute>()?.Label;
 			return l != null ? Resolve(l) : Label;
 		}
+		// The android:resource of a <provider>'s <meta-data> ("@xml/file_paths"), by the provider's authority.
+		public static string ProviderMetaData(string authority, string name)
+		{
+			var p = Root?.Element("application")?.Elements("provider").FirstOrDefault(x => ((string)x.Attribute(A + "authorities"))?.Split(';').Contains(authority) == true);
+			return (string)p?.Elements("meta-data").FirstOrDefault(m => (string)m.Attribute(A + "name") == name)?.Attribute(A + "resource");
+		}
 		static string StyleName(string s) { return s == null ? null : s.StartsWith("@style/") ? s.Substring(7) : s.TrimStart('@'); }
 		// "@string/x" -> its text; anything else unchanged.
 		public static string Resolve(string s)
@@ -368,7 +381,7 @@ namespace Android.Stubs
 			["colorOnPrimary"] = "#FFFFFF", ["colorOnSecondary"] = "#000000", ["colorControlNormal"] = "#8A000000",
 			["colorControlHighlight"] = "#1F000000", ["android:textColorSecondary"] = "#8A000000", ["android:textColorPrimary"] = "#DE000000",
 			["android:disabledAlpha"] = "0.5", ["MainIconColorAttr"] = "#8A000000", ["MenuIconColorAttr"] = "#FFFFFF",
-			["android:colorBackground"] = "#FAFAFA"
+			["android:colorBackground"] = "#FAFAFA", ["android:listDivider"] = "@android:drawable/divider_horizontal_bright"
 		};
 		static void Load()
 		{

@@ -79,6 +79,11 @@ namespace Java.Lang
 	{
 		public SecurityException(string message) : base(message) { }
 	}
+
+	public class IllegalArgumentException : RuntimeException
+	{
+		public IllegalArgumentException(string message) : base(message) { }
+	}
 }
 
 namespace Java.IO

@@ -308,6 +308,10 @@ namespace Android
 		{
 			public const int DisabledAlpha = 16842803, ListDivider = 16843284, StateEnabled = 16842910, StateFocused = 16842908, StatePressed = 16842919, TextColorSecondary = 16842808;
 		}
+		public static class Drawable
+		{
+			public const int DividerHorizontalBright = 17301522;
+		}
 		public static class Id
 		{
 			public const int Home = 16908332, Text1 = 16908308, Content = 16908290, Button1 = 16908313, Button2 = 16908314, Button3 = 16908315;

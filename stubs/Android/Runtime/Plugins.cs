@@ -215,6 +215,7 @@ namespace Xamarin.Android.Net
 		{
 			var host = request.RequestUri?.Host;
 			if (!DeviceHost.Online) throw new Java.Net.UnknownHostException("Unable to resolve host \"" + host + "\": No address associated with hostname");
+			DeviceHost.BackgroundStarted();
 			try
 			{
 				return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
@@ -226,6 +227,10 @@ namespace Xamarin.Android.Net
 			catch (TaskCanceledException e) when (!cancellationToken.IsCancellationRequested)
 			{
 				throw new Java.Net.SocketTimeoutException("timeout", e);
+			}
+			finally
+			{
+				DeviceHost.BackgroundEnded();
 			}
 		}
 
