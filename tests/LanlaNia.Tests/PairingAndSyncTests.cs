@@ -62,11 +62,28 @@ namespace LanlaNia.Tests
 			var phone = new Phone();
 			await phone.Run(server.Pair);
 			Put(server, "meter.xml", Job("Read meter: 5 Elm St"));
-			var inbox = await phone.Run("refresh", "wait", "screen");
+			await phone.Run("refresh", "wait");
+			var inbox = await phone.Run("screen");
 			Put(server, "gate.xml", Alert("Gate code changed"));
 			var alerts = await phone.Run("drawer", "tap menu_sticky_board", "refresh", "wait", "screen");
 			Assert.Contains("RecyclerView, 2 rows\n    row 1: Read meter | 5 Elm St", inbox);
 			Assert.Contains("title \"Alerts\"\n  table RecyclerView, 2 rows\n    row 1: Gate code changed", alerts);
+		}
+
+		[Fact]
+		public async Task WithdrawnTaskLeavesAndAForgottenDeviceIsUnpaired()
+		{
+			using var server = await Server.Start();
+			var phone = new Phone();
+			await phone.Run(server.Pair);
+			File.Delete(Path.Combine(server.Data, "jobs/ann@taskserver.example/visit.xml"));
+			await phone.Run("refresh", "wait");
+			var inbox = await phone.Run("screen");
+			File.Delete(Directory.GetFiles(Path.Combine(server.Data, "devices")).Single());
+			var wizard = await phone.Run("refresh", "wait", "screen");
+			Assert.Contains("RecyclerView, 0 rows", inbox);
+			Assert.Contains("activity PairActivity", wizard);
+			Assert.False(File.Exists(Path.Combine(phone.Storage, "files/cache.sqlite3")));
 		}
 
 		[Fact]
