@@ -14,7 +14,7 @@ namespace LanlaNia.Tests
 		public async System.Threading.Tasks.Task RefusedConnectionIsAPassingNetworkError()
 		{
 			var client = new HttpClient(new AndroidClientHandler());
-			var e = await Assert.ThrowsAnyAsync<Exception>(() => client.GetAsync("https://127.0.0.1:9/secure/gateway.aspx"));
+			var e = await Assert.ThrowsAnyAsync<Exception>(() => client.GetAsync("https://localhost:9/secure/gateway.aspx"));
 			Assert.Equal("java.net.ConnectException", ((Java.Lang.Throwable)e).Class.Name);
 			Assert.Null(NetworkExceptionFilter.Instance.Filter(e));
 			var other = new InvalidOperationException();
