@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -89,6 +90,12 @@ namespace LanlaNia.Tests
 		}
 
 		internal string Domain => "www.taskserver.example:" + Port;
+
+		// A job or alert file of the example user, picked up by the next sync.
+		internal void Put(string name, string xml) => File.WriteAllText(Path.Combine(Data, "jobs/ann@taskserver.example", name), xml);
+
+		// The one result stored for a job or alert.
+		internal string Result(string job) => File.ReadAllText(Directory.GetFiles(Path.Combine(Data, "results", job)).Single());
 
 		// The commands that pair a new phone by its scanned code and wait for the first sync.
 		internal string[] Pair => new[] { "tap scanQrButton", "scan {\"v\":1,\"u\":\"" + UserGuid + "\",\"d\":\"" + Domain + "\"}", "wait" };

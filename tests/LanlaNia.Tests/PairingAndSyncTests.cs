@@ -10,7 +10,6 @@ namespace LanlaNia.Tests
 	// Pairing, unpairing and the ways a sync starts, through the device and the task server.
 	public class PairingAndSyncTests
 	{
-		static void Put(Server server, string name, string xml) => File.WriteAllText(Path.Combine(server.Data, "jobs/ann@taskserver.example", name), xml);
 		static string Job(string label) => "<job><task><form label=\"" + label + "\"><field type=\"text\" id=\"a\" label=\"A\"/></form></task></job>";
 		static string Alert(string body) => "<alert><task><alert><body>" + body + "</body><button id=\"2\">OK</button></alert></task></alert>";
 		static string[] Devices(Server server) => Directory.Exists(Path.Combine(server.Data, "devices")) ? Directory.GetFiles(Path.Combine(server.Data, "devices")).Select(File.ReadAllText).ToArray() : [];
@@ -61,10 +60,10 @@ namespace LanlaNia.Tests
 			using var server = await Server.Start();
 			var phone = new Phone();
 			await phone.Run(server.Pair);
-			Put(server, "meter.xml", Job("Read meter: 5 Elm St"));
+			server.Put("meter.xml", Job("Read meter: 5 Elm St"));
 			await phone.Run("refresh", "wait");
 			var inbox = await phone.Run("screen");
-			Put(server, "gate.xml", Alert("Gate code changed"));
+			server.Put("gate.xml", Alert("Gate code changed"));
 			var alerts = await phone.Run("drawer", "tap menu_sticky_board", "refresh", "wait", "screen");
 			Assert.Contains("RecyclerView, 2 rows\n    row 1: Read meter | 5 Elm St", inbox);
 			Assert.Contains("title \"Alerts\"\n  table RecyclerView, 2 rows\n    row 1: Gate code changed", alerts);
@@ -95,7 +94,7 @@ namespace LanlaNia.Tests
 			SQLitePCL.Batteries_V2.Init();
 			using (var db = new SQLite.SQLiteConnection(Path.Combine(phone.Storage, "files/cache.sqlite3")))
 				db.Execute("update devices set lastRefresh = ?", DateTime.UtcNow.AddMinutes(-11));
-			Put(server, "meter.xml", Job("Read meter: 5 Elm St"));
+			server.Put("meter.xml", Job("Read meter: 5 Elm St"));
 			Assert.Contains("row 1: Read meter | 5 Elm St", await phone.Run("screen"));
 		}
 
@@ -105,7 +104,7 @@ namespace LanlaNia.Tests
 			using var server = await Server.Start();
 			var phone = new Phone();
 			await phone.Run(server.Pair);
-			Put(server, "meter.xml", Job("Read meter: 5 Elm St"));
+			server.Put("meter.xml", Job("Read meter: 5 Elm St"));
 			var screen = await phone.Run("screen", "sync", "wait", "screen", "notifications");
 			Assert.Contains("RecyclerView, 1 rows", screen);
 			Assert.Contains("RecyclerView, 2 rows\n    row 1: Read meter | 5 Elm St", screen);
@@ -118,7 +117,7 @@ namespace LanlaNia.Tests
 			using var server = await Server.Start();
 			var phone = new Phone();
 			var paired = await phone.Run([.. server.Pair, "notifications", "token push-token-2"]);
-			Put(server, "gate.xml", Alert("Gate code changed"));
+			server.Put("gate.xml", Alert("Gate code changed"));
 			var screen = await phone.Run("push content-available=1", "wait", "notifications", "open-notification 1", "screen");
 			Assert.Contains("1: A new task and a new alert have arrived. |  [Inbox] [Alerts]", paired);
 			Assert.Contains("token=\"push-token-2\"", Devices(server).Single());

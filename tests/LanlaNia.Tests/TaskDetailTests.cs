@@ -17,13 +17,12 @@ namespace LanlaNia.Tests
 		static async Task<Server> Start(string fields, string task = "")
 		{
 			var s = await Server.Start();
-			File.WriteAllText(Path.Combine(s.Data, "jobs/ann@taskserver.example/fields.xml"), $"<job guid='{Job}'><task appid='1' appname='Field Service'{task}><form label='Fields: edit'>{fields}</form></task></job>");
+			s.Put("fields.xml", $"<job guid='{Job}'><task appid='1' appname='Field Service'{task}><form label='Fields: edit'>{fields}</form></task></job>");
 			return s;
 		}
 		static string F(string type, string id, string attrs = "", string content = "") => $"<field type='{type}' id='{id}' label='{id}' {attrs}>{content}</field>";
 		// Times as "8:00 AM" (ICU puts a narrow no-break space before AM/PM).
 		static string Plain(string screen) => screen.Replace('\u202f', ' ');
-		static string Result(Server s) => File.ReadAllText(Directory.GetFiles(Path.Combine(s.Data, "results", Job)).Single());
 
 		[Fact]
 		public async Task InboxOpensATaskReadOnlyWithLinksAndDuration()
@@ -49,7 +48,7 @@ namespace LanlaNia.Tests
 			await phone.Run([.. s.Pair, "tap Fields", "type row 1 AB-1234", "type row 2 555 0199", "type row 3 bob@example.org", "type row 4 example.org/x", "type row 5 Fixed it.", "type row 6 1234.567", "tap row 7 Switch", "back"]);
 			var screen = Plain(await phone.Run(["tap Fields", "screen", .. Send]));
 			Assert.Contains("row 4: web [- AppCompatEditText \"http://example.org/x\"]\n    row 5: notes | [1/14/2025 8:00 AM Office]\\nFirst visit.\\n [- AppCompatEditText \"Fixed it.\"]\n    row 6: num [editText AppCompatEditText \"1234.57\"]\n    row 7: done [- Switch \"\" checked]", screen);
-			var result = Result(s);
+			var result = s.Result(Job);
 			foreach (var v in new[] { "ref\">AB-12<", "tel\">555 0199<", "mail\">bob@example.org<", "web\">http://example.org/x<", "notes\">Fixed it.<", "num\">1234.57<", "done\">1<" })
 				Assert.Contains("<value id=\"" + v, result);
 		}
@@ -63,7 +62,7 @@ namespace LanlaNia.Tests
 			Assert.Contains("dialog \"\"\n  button \"Today\"\n  button \"Clear\"\n  button \"Done\"", screen);
 			Assert.Contains("row 1: day | Monday, February 3, 2025\n    row 2: at | 2:05 PM\n    row 3: next | 3/4/2025 | 9:30 AM", screen);
 			var utc = new DateTime(2025, 3, 4, 9, 30, 0, DateTimeKind.Local).ToUniversalTime().ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture);
-			Assert.Contains("<value id=\"day\">02/03/2025</value>\n  <value id=\"at\">14:05</value>\n  <value id=\"next\">" + utc + "</value>", Result(s));
+			Assert.Contains("<value id=\"day\">02/03/2025</value>\n  <value id=\"at\">14:05</value>\n  <value id=\"next\">" + utc + "</value>", s.Result(Job));
 		}
 
 		[Fact]
@@ -78,7 +77,7 @@ namespace LanlaNia.Tests
 			Assert.Contains("title \"Select model\"\n  - RecyclerView, 2 rows\n    row 1:  [- AppCompatCheckedTextView \"(none)\" checked]\n    row 2:  [- AppCompatCheckedTextView \"G-7\" unchecked]", screen);
 			Assert.Contains("title \"Select parts\"\n  - RecyclerView, 1 rows\n    row 1:  [- AppCompatCheckedTextView \"Part 9\" unchecked]", screen);
 			Assert.Contains("row 4: parts | Part 2, Part 9", screen);
-			Assert.Contains("<value id=\"brand\">globex</value>\n  <value id=\"model\">g7</value>\n  <value id=\"pay\">cash</value>\n  <value id=\"parts\">p2</value>\n  <value id=\"parts\">p9</value>", Result(s));
+			Assert.Contains("<value id=\"brand\">globex</value>\n  <value id=\"model\">g7</value>\n  <value id=\"pay\">cash</value>\n  <value id=\"parts\">p2</value>\n  <value id=\"parts\">p9</value>", s.Result(Job));
 		}
 
 		[Fact]
@@ -88,7 +87,7 @@ namespace LanlaNia.Tests
 			var screen = await Phone.Fresh([.. s.Pair, "tap Fields", "tap scanButton", "screen", "scan SN12", "screen", "type row 1 SN654321", "back", "tap Fields", .. Send]);
 			Assert.Contains("scanner open", screen);
 			Assert.Contains("row 1: serial | Serial numbers look like SN123456 [editText EditText \"SN12\"]", screen);
-			Assert.Contains("<value id=\"serial\">SN654321</value>", Result(s));
+			Assert.Contains("<value id=\"serial\">SN654321</value>", s.Result(Job));
 		}
 
 		[Fact]
@@ -102,7 +101,7 @@ namespace LanlaNia.Tests
 			Assert.Contains("row 1: doc | note.txt [", screen);
 			Assert.Contains("row 3: sig [buttonClear ImageButton]", screen);
 			Assert.Contains("activity LocationActivity\ntitle \"LanlaNia\"\n  text_status TextView \"Acquiring location...\"", screen);
-			var result = Result(s);
+			var result = s.Result(Job);
 			foreach (var v in new[] { "latitude=\"52.100000\" longitude=\"4.300000\"", "mimetype=\"text/plain\" size=\"9\">note.txt<", "mimetype=\"image/jpeg\" size=\"4\">photo.jpg<", "mimetype=\"image/png\"" })
 				Assert.Contains(v, result);
 			Assert.Equal("boiler ok", File.ReadAllText(Directory.GetFiles(Path.Combine(s.Data, "files"), "note.txt", SearchOption.AllDirectories).Single()));

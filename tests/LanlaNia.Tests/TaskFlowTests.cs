@@ -9,7 +9,6 @@ namespace LanlaNia.Tests
 	// Through the device: sending, drafts, deleting, sticky and simple tasks, alerts, downloads, locale and navigation.
 	public class TaskFlowTests
 	{
-		static string Result(Server s, string job) => File.ReadAllText(Directory.GetFiles(Path.Combine(s.Data, "results", job)).Single());
 		static string Last(string screen) => screen[screen.LastIndexOf("> screen")..];
 
 		[Fact]
@@ -24,7 +23,7 @@ namespace LanlaNia.Tests
 			Assert.Contains("row 2: Work order reference * | This field is required.", screen);
 			Assert.Contains("menu_incomplete \"Sent items\" (1)", screen);
 			Assert.Contains("title \"Sent items\"\n  RecyclerView RecyclerView, 1 rows\n    row 1: Service visit", screen);
-			var result = Result(server, "8b1f2e3d4c5a46b7a8c9d0e1f2a3b4c5");
+			var result = server.Result("8b1f2e3d4c5a46b7a8c9d0e1f2a3b4c5");
 			Assert.Contains("<value id=\"ref\">WO-7</value>", result);
 			Assert.Contains("<value id=\"result\">fixed</value>", result);
 			Assert.Contains("mimetype=\"image/jpeg\" size=\"70\">photo.jpg</value>", result);
@@ -58,13 +57,13 @@ namespace LanlaNia.Tests
 		public async Task SimpleTaskSendsEachValidScanAndDeleteAllEmptiesSentItems()
 		{
 			using var server = await Server.Start();
-			File.WriteAllText(Path.Combine(server.Data, "jobs/ann@taskserver.example/parcel.xml"), "<job guid=\"2d9e9d5c6e20416abc3f4e5d6c7b8a93\" sticky=\"1\"><task appid=\"77\" appname=\"Warehouse\" saveAndNew=\"1\"><form label=\"Scan incoming parcel\">"
+			server.Put("parcel.xml", "<job guid=\"2d9e9d5c6e20416abc3f4e5d6c7b8a93\" sticky=\"1\"><task appid=\"77\" appname=\"Warehouse\" saveAndNew=\"1\"><form label=\"Scan incoming parcel\">"
 				+ "<field type=\"barcode\" id=\"parcel\" label=\"Parcel code\" mode=\"required\" barcode=\"ean13\" pattern=\"^\\d{13}$\" msg=\"Scan a 13-digit EAN code\"></field></form></task></job>");
 			var screen = await Phone.Fresh([.. server.Pair, "drawer", "tap Scan incoming parcel", "scan 123", "screen", "tap OK", "scan 4006381333931", "back",
 				"drawer", "tap menu_outbound", "refresh", "wait", "drawer", "tap menu_incomplete", "screen", "menu DeleteAll", "screen", "tap OK", "screen"]);
 			Assert.Contains("title \"Scan incoming parcel\" subtitle \"Parcel code\"\n  menu: itemToggleTorch\nscanner open\n", screen);
 			Assert.Contains("message \"Scan a 13-digit EAN code\"", screen);
-			Assert.Contains("<value id=\"parcel\">4006381333931</value>", Result(server, "2d9e9d5c6e20416abc3f4e5d6c7b8a93"));
+			Assert.Contains("<value id=\"parcel\">4006381333931</value>", server.Result("2d9e9d5c6e20416abc3f4e5d6c7b8a93"));
 			Assert.Contains("title \"Sent items\"\n  RecyclerView RecyclerView, 1 rows\n    row 1: Scan incoming parcel", screen);
 			Assert.Contains("message \"Delete all sent items?\"", screen);
 			Assert.Contains("RecyclerView, 0 rows", Last(screen));
@@ -79,7 +78,7 @@ namespace LanlaNia.Tests
 			Assert.Contains("[- AppCompatButton \"\uF00C Accept\"] [- AppCompatButton \"\uF00D Decline\"]", screen);
 			Assert.Contains("message \"Decline this visit?\"", screen);
 			Assert.Matches("row 1: Overdue: .* \\| \uF00D Decline\n", Last(screen));
-			Assert.Contains("button=\"3\"", Result(server, "ad3b4a5f6e7c48d9a0e1f2a3b4c5d6e7"));
+			Assert.Contains("button=\"3\"", server.Result("ad3b4a5f6e7c48d9a0e1f2a3b4c5d6e7"));
 		}
 
 		[Fact]
