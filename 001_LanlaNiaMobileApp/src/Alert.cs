@@ -135,9 +135,8 @@ namespace LanlaNia.MobileApp
 			var result = new Alert { State = AlertState.Inbox };
 
 			result.Guid = Guid.Parse(reader.GetAttribute("guid"));
-			// The offset's clock reading is kept as is and labelled UTC. The offset itself is
-			// dropped.
-			result.Created = new DateTime(XmlConvert.ToDateTimeOffset(reader.GetAttribute("created")).Ticks, DateTimeKind.Utc);
+			// The offset is applied by taking the UTC ticks of the parsed value.
+			result.Created = new DateTime(XmlConvert.ToDateTimeOffset(reader.GetAttribute("created")).UtcTicks, DateTimeKind.Utc);
 			// A positive button id means a reply was already chosen, so the alert arrives as sent
 			// rather than in the inbox.
 			if (int.TryParse(reader.GetAttribute("button"), out result.ButtonId) && result.ButtonId > 0)
@@ -414,8 +413,7 @@ namespace LanlaNia.MobileApp
 				{
 					var line = s.TrimEnd('\r');
 					// A bracketed line is taken as a history entry stamped with a UTC or unzoned
-					// timestamp. A bracketed line that matches neither format is left out of the
-					// output.
+					// timestamp. A bracketed line that matches neither format is a regular line.
 					if (line.StartsWith("[") && line.EndsWith("]"))
 					{
 						// history line
@@ -435,6 +433,10 @@ namespace LanlaNia.MobileApp
 						else if (line.Length > 19 && DateTime.TryParseExact(line.Substring(1, 19), "yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt))
 						{
 							result.AppendLine("**\\[" + Escape(dt.ToString("g", culture) + line.Substring(20)) + "**");
+						}
+						else
+						{
+							result.AppendLine(Escape(line));
 						}
 					}
 					else
@@ -506,7 +508,7 @@ namespace LanlaNia.MobileApp
 		protected override string GetMarkupValueImpl()
 		{
 			var value = base.GetMarkupValueImpl();
-			return string.IsNullOrEmpty(value) ? value : "[" + value + "](mailto:" + Href + ")";
+			return string.IsNullOrEmpty(value) ? value : "[" + value + "](mailto:" + (string.IsNullOrEmpty(Href) ? Value : Href) + ")";
 		}
 
 		public AlertEmailField(){}

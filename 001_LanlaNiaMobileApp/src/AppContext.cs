@@ -328,7 +328,9 @@ namespace LanlaNia.MobileApp
 						{
 							Interlocked.Exchange(ref cancellationTokenSource, null);
 						}
-					} while (needRequery == 2);
+						// A repeat round takes the running flag again, so it can be cancelled and no other
+						// caller starts a round beside it.
+					} while (needRequery == 2 && Interlocked.CompareExchange(ref cancellationTokenSource, ct, null) == null);
 
 					Interlocked.Exchange(ref needRequery, 0);
 					log?.Log("DoSendReceive complete");

@@ -153,10 +153,11 @@ namespace LanlaNia.MobileApp
             return true;
          }
 
-         if (DateTimeOffset.TryParseExact(input, EditFormat, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal, out DateTimeOffset parsed))
+         if (DateTime.TryParseExact(input, EditFormat, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out DateTime parsed))
          {
-            // Date-times are stored in UTC and turned into the given time zone only when shown.
-            Value = TimeZoneInfo.ConvertTime(parsed, TimeZoneInfo.Utc);
+            // The text is read in the given time zone. Date-times are stored in UTC and turned
+            // into the given time zone only when shown.
+            Value = TimeZoneInfo.ConvertTime(new DateTimeOffset(parsed, timeZone.GetUtcOffset(parsed)), TimeZoneInfo.Utc);
             return true;
          }
 

@@ -260,7 +260,7 @@ namespace LanlaNia.MobileApp
                         {
                            if (0 == hour.Length || m < 60)
                            {
-                              value = new TimeSpan(d, h, m, s);
+                              value = new TimeSpan(d, h, m, s) + TimeSpan.FromTicks(long.Parse(match.Result("${ms}").PadRight(7, '0')));
                               parsed = false;
                            }
                         }

@@ -42,7 +42,7 @@ namespace LanlaNia.MobileApp
          // rounded again to Precision before it is stored.
          if (ParseDecimal(input, Precision, culture, out decimal? val))
          {
-            Value = val.HasValue ? (decimal?)Math.Round(val.Value, Precision) : default(decimal?);
+            Value = val.HasValue ? (decimal?)Math.Round(val.Value, Precision < 0 ? 6 : Precision) : default(decimal?);
             return true;
          }
 
@@ -64,8 +64,8 @@ namespace LanlaNia.MobileApp
             return false;
 
          // Math.Round uses banker's rounding here: with precision 1, 2.25 becomes 2.2 and 2.35
-         // becomes 2.4.
-         value = Math.Round(val, precision);
+         // becomes 2.4. A negative precision means up to six decimal places.
+         value = Math.Round(val, precision < 0 ? 6 : precision);
          return true;
       }
 

@@ -100,7 +100,7 @@ namespace LanlaNia.MobileApp
             bool restricted = true;
             // An option is shown unless its match list has the same length as the field's and some
             // entry differs, ignoring case. Options without a match list are always shown.
-            if (op.Matches != null && op.Matches.Length == matches.Length)
+            if (op.Matches != null && op.Matches.Length == matches?.Length)
             {
                for (int r = 0; r < op.Matches.Length; r++)
                   if (!op.Matches[r].Equals(matches[r], StringComparison.OrdinalIgnoreCase))

@@ -62,8 +62,9 @@ namespace LanlaNia.MobileApp
 
 
         /// <summary>
-        /// Returns true when a required field has no value. A field that already carries an error
-        /// keeps that message instead of being overwritten.
+        /// Marks each required field that has no value and returns true when it marked one, so the
+        /// caller knows to redraw. A field that already carries an error keeps that message instead
+        /// of being overwritten.
         /// </summary>
         public bool VerifyFields()
         {
@@ -184,9 +185,8 @@ namespace LanlaNia.MobileApp
         {
             Task task = new Task();
             task.Guid = Guid.Parse(reader.GetAttribute("guid"));
-            // The offset is applied by taking only the ticks of the parsed value, so the stored
-            // time is the local clock time labelled as UTC, not converted.
-            task.Created = new DateTime(XmlConvert.ToDateTimeOffset(reader.GetAttribute("created")).Ticks, DateTimeKind.Utc);
+            // The offset is applied by taking the UTC ticks of the parsed value.
+            task.Created = new DateTime(XmlConvert.ToDateTimeOffset(reader.GetAttribute("created")).UtcTicks, DateTimeKind.Utc);
             task.Modified = task.Created;
             task.Sticky = reader.GetAttribute("sticky") == "1";
 

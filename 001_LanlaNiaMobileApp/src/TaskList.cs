@@ -54,9 +54,8 @@ namespace LanlaNia.MobileApp
 			{
 				tasks.Paired = true;
 				var timestamp = reader.GetAttribute("timestamp");
-				// A missing timestamp gives NoLastUpdate; a present one keeps the clock ticks of
-				// its offset and labels them UTC.
-				tasks.LastUpdated = timestamp != null ? new System.DateTime(XmlConvert.ToDateTimeOffset(timestamp).Ticks, DateTimeKind.Utc) : NoLastUpdate;
+				// A missing timestamp gives NoLastUpdate; a present one is converted to UTC.
+				tasks.LastUpdated = timestamp != null ? new System.DateTime(XmlConvert.ToDateTimeOffset(timestamp).UtcTicks, DateTimeKind.Utc) : NoLastUpdate;
 				tasks.Tasks = new List<Task>();
 				tasks.Alerts = new List<Alert>();
 

@@ -68,7 +68,8 @@ namespace LanlaNia.MobileApp
                     ++pos;
                 }
 
-                if (pos < len && url[pos] == ':')
+                // A colon followed by a port number ends a host name, not a scheme.
+                if (pos < len && url[pos] == ':' && !Regex.IsMatch(url.Substring(pos + 1), @"^\d+(/|$)"))
                 {
                     pos += 1;
                     if (pos < len - 1 && url[pos] == '/' && url[pos + 1] == '/')

@@ -17,7 +17,8 @@ namespace LanlaNia.MobileApp
 
 		/// <summary>
 		/// Reads hex digits two per byte after an optional '#', e.g. "#FF8000" gives 255,128,0.
-		/// Non-hex characters count as 0; shorter input leaves the later channels at 0.
+		/// Non-hex characters count as 0; shorter input leaves the later channels at 0, and digits
+		/// past the sixth are ignored.
 		/// </summary>
 		public RGBColor(string color)
 		{
@@ -26,7 +27,7 @@ namespace LanlaNia.MobileApp
 				int pos = 0;
 				if (pos < color.Length && color[pos] == '#') pos++;
 				var parsed = new byte[3];
-				for (int i = 0; pos < color.Length; pos++, i++)
+				for (int i = 0; pos < color.Length && i < 6; pos++, i++)
 					parsed[i / 2] = (byte)(parsed[i / 2] * 16 + (
 						color[pos] >= '0' && color[pos] <= '9' ? color[pos] - '0' :
 						color[pos] >= 'A' && color[pos] <= 'F' ? color[pos] - 'A' + 10 :

@@ -140,7 +140,7 @@ namespace LanlaNia.MobileApp
 		public string Values { get; set; }
 	}
 
-	[Table("tasks")]
+	[Table("alerts")]
 	public class AlertRecordValues
 	{
 		[Column("id"), PrimaryKey]

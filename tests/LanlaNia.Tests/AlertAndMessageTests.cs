@@ -70,6 +70,8 @@ namespace LanlaNia.Tests
 			Assert.Equal("42", (string)exception.Element("data"));
 			Assert.Equal(new[] { "www.taskserver.example", "(null)" }, xml.Elements("custom").Select(c => c.Value));
 			Assert.Null(XElement.Parse(Error.PublishErrorToXml(false, new Exception("x"))).Attribute("fatal"));
+			// Without a debug log or a database the error is dropped, not thrown.
+			LanlaNia.MobileApp.AppContext.LogError(e);
 		}
 	}
 }

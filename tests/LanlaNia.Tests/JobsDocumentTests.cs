@@ -37,6 +37,17 @@ namespace LanlaNia.Tests
 		}
 
 		[Fact]
+		public void OffsetTimestampsAreConvertedToUtcAndLongColoursRead()
+		{
+			var list = TaskList.ReadFromApi("<jobs timestamp=\"2025-01-15T10:30:00+01:00\"><job guid=\"0b7c7b3a4c0e4f5e9a1d2c3b4a596871\" created=\"2025-01-15T10:00:00+01:00\"><task color=\"#FF8000C0\"><form label=\"x\">"
+				+ "<field type=\"text\" id=\"t\" label=\"T\"/></form></task></job></jobs>");
+			Assert.Equal(new DateTime(2025, 1, 15, 9, 30, 0, DateTimeKind.Utc), list.LastUpdated);
+			Assert.Equal(new DateTime(2025, 1, 15, 9, 0, 0, DateTimeKind.Utc), list.Tasks[0].Created);
+			var color = new RGBColor(list.Tasks[0].Color);
+			Assert.Equal((255, 128, 0), (color.R, color.G, color.B));
+		}
+
+		[Fact]
 		public void UnknownDeviceIsNotPaired()
 		{
 			var list = TaskList.ReadFromApi("<jobs guidnotfound=\"1\"/>");
