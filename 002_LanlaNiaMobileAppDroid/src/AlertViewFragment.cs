@@ -259,15 +259,14 @@ namespace LanlaNia.MobileApp.Droid
             loadDataCancellationTokenSource?.Cancel();
 
             refresher.Refreshing = true;
+            var cancellationTokenSource = loadDataCancellationTokenSource = new CancellationTokenSource();
             try
             {
-                // This local token source hides the field of the same name, so the field is never
-                // set here and only ever reset to null.
-                using (CancellationTokenSource loadDataCancellationTokenSource = new CancellationTokenSource())
+                using (cancellationTokenSource)
                 {
                     // Markup is parsed and rendered off the UI thread; only the table reload that
                     // follows runs on the calling thread.
-                    alertList = await Task.Factory.StartNew(() =>  // We need to setup the UI from the main thread. Launch a background thread to do the database work and then setup UI back in the calling thread.
+                    var alerts = await Task.Factory.StartNew(() =>  // We need to setup the UI from the main thread. Launch a background thread to do the database work and then setup UI back in the calling thread.
                     AppContext.GetAlertList(0, 0).ConvertAll<Alert>(r =>
                     {
                         var a = Alert.FromAlertRecord(r);
@@ -275,17 +274,21 @@ namespace LanlaNia.MobileApp.Droid
                         var renderedString = SpannableStringMarkupRenderer.Render(text);
                         a.FormattedString = renderedString;
                         return a;
-                    }), loadDataCancellationTokenSource.Token);
+                    }), cancellationTokenSource.Token);
+                    // A reload cancelled by a newer one or by OnPause drops its result.
+                    cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                    alertList = alerts;
                 }
                 // The field is cleared on success and on error, so the next reload or OnPause
-                // finds no stale source.
+                // finds no stale source; a newer reload keeps its own.
                 this.loadDataCancellationTokenSource = null;
 
                 ReloadTable();
             }
             catch (Exception e)
             {
-                this.loadDataCancellationTokenSource = null;
+                if (this.loadDataCancellationTokenSource == cancellationTokenSource)
+                    this.loadDataCancellationTokenSource = null;
                 AppContext.LogError(e);
             }
             finally

@@ -76,9 +76,9 @@ namespace LanlaNia.MobileApp.Droid {
 					builder.AddAction(0, Properties.Res.TitleInbox, pendingIntent1)
 						.AddAction(0, Properties.Res.TitleAlerts, pendingIntent2);
 				}
-				// From Lollipop the system shows the app label itself, so the text becomes the
+				// From Nougat the system shows the app label itself, so the text becomes the
 				// title.
-				if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop) {
+				if (Build.VERSION.SdkInt >= BuildVersionCodes.N) {
 					builder.SetContentTitle(text);
 				} else {
 					builder.SetContentTitle(description).SetContentText(text);

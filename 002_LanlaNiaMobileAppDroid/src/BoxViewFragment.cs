@@ -242,7 +242,7 @@ namespace LanlaNia.MobileApp.Droid
       // badge.
       if (!task.Read && AppContext.MarkTaskRead (task.Id.Value)) {
         task.Read = true;
-        boxCell.SetIconResource (boxType == TaskState.Inbox && task.HasErrors ? WarningIconId : task.IconId, task.Color, false);
+        boxCell.SetIconResource (task.HasErrors ? WarningIconId : task.IconId, (boxType == TaskState.Outbox && task.HasErrors ? "#FF0000" : task.Color), false);
       }
       ((MainActivity)Activity).FireSelectTask (boxType, task.Id.Value, false);
     }
@@ -424,18 +424,23 @@ namespace LanlaNia.MobileApp.Droid
 
       // Assumes the view exists; callers check TableView or run after OnCreateView.
       refresher.Refreshing = true;
+      var cancellationTokenSource = loadDataCancellationTokenSource = new CancellationTokenSource ();
       try {
         List<TaskRecord> foundTaskList;
-        using (var loadDataCancellationTokenSource = new CancellationTokenSource ()) {
+        using (cancellationTokenSource) {
           // The list is read off the UI thread; the await resumes on it before the table is
           // touched.
-          foundTaskList = await Task.Factory.StartNew (() => AppContext.GetList (boxType), loadDataCancellationTokenSource.Token);
+          foundTaskList = await Task.Factory.StartNew (() => AppContext.GetList (boxType), cancellationTokenSource.Token);
+          // A load cancelled by a newer one or by OnPause drops its result.
+          cancellationTokenSource.Token.ThrowIfCancellationRequested ();
         }
         this.loadDataCancellationTokenSource = null;
         taskList = foundTaskList;
         ReloadTable ();
       } catch (Exception ex) {
-        this.loadDataCancellationTokenSource = null;
+        // A newer load keeps its own source.
+        if (this.loadDataCancellationTokenSource == cancellationTokenSource)
+          this.loadDataCancellationTokenSource = null;
         AppContext.LogError (ex);
       } finally {
         // The view may have been destroyed during the load.

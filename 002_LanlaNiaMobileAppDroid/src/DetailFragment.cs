@@ -123,7 +123,7 @@ namespace LanlaNia.MobileApp.Droid {
                 var detailCell = (DetailCellBase)cell;
                 // Fields are editable only in the errors box, so other boxes show read-only cells.
                 detailCell.BindToField(field, boxType != TaskState.Errors);
-                detailCell.ValueChanged += OnValueChanged;
+                detailCell.ValueChanged = OnValueChanged;
             }
         }
 

@@ -84,9 +84,10 @@ namespace LanlaNia.MobileApp.Droid
                         // file is overwritten and counting restarts from zero.
                         fileMode = System.IO.FileMode.Truncate;
                         fileLength = 0L;
-                        totalSize = response.Content.Headers.ContentLength.Value;
+                        // Without a Content-Length the length is unknown (0) and the body is read to its end.
+                        totalSize = response.Content.Headers.ContentLength ?? 0L;
                     }
-                    if (fileLength < totalSize)
+                    if (fileLength < totalSize || totalSize == 0)
                     {
                         using (var stream = response.Content.ReadAsStreamAsync().Result)
                         using (var fileStream = System.IO.File.Open(tempPath, fileMode, System.IO.FileAccess.Write))

@@ -236,7 +236,9 @@ namespace LanlaNia.MobileApp.Droid
             localPath = OSUtilities.GetLocalFilePath(Value);
 
             // Progress events are subscribed only while a download runs; the handler unsubscribes
-            // on completion or failure.
+            // on completion or failure, and a rebound cell drops the download of its previous file.
+            downloading = false;
+            DownloadManager.Instance.OnDownloadProgress -= DownloadManager_OnDownloadProgress;
             if (DownloadManager.Instance.EnsureFileIsDownloading(Value))
             {
                 downloading = true;

@@ -105,7 +105,7 @@ namespace LanlaNia.MobileApp.Droid {
 			// Every enabled fine-accuracy provider reports at most once a second, with no minimum
 			// distance.
 			foreach (string locationProvider in locationService.GetProviders(new Criteria() {
-				HorizontalAccuracy = Accuracy.Fine
+				HorizontalAccuracy = Accuracy.High
 			}, true)) {
 				locationService.RequestLocationUpdates(locationProvider, 1000, 0, this);
 				registered = true;

@@ -11,6 +11,7 @@ namespace LanlaNia.MobileApp.Droid
     {
         HistoryTextView historyView;
         View separatorView;
+        int rows;
 
         public MultilineEditCell(ViewGroup parent)
             : base(parent)
@@ -38,7 +39,7 @@ namespace LanlaNia.MobileApp.Droid
             var multilineField = (MultilineTextField)field;
             // A row count of zero means unset and defaults to 3; only exactly one row makes the
             // editor single-line.
-            var rows = multilineField.Rows != 0 ? multilineField.Rows : 3;
+            rows = multilineField.Rows != 0 ? multilineField.Rows : 3;
             editText.SetSingleLine(rows == 1);
 
             if (!String.IsNullOrEmpty(multilineField.History))
@@ -70,6 +71,8 @@ namespace LanlaNia.MobileApp.Droid
                 | InputTypes.TextFlagMultiLine
                 | InputTypes.TextFlagAutoCorrect
                 | InputTypes.TextFlagCapSentences;
+            // The input type resets the line mode, so the rows setting is applied again after it.
+            editText.SetSingleLine(rows == 1);
         }
 
         public override void Unbind()

@@ -167,6 +167,8 @@ namespace LanlaNia.MobileApp.Droid
 				// toggles.
 				var opt = Options.First(o => o.Value == scell.Value);
 				opt.Selected = !opt.Selected;
+				// The shown row keeps the new state when it is bound again.
+				FilteredOptions.First(o => o.Value == scell.Value).Selected = opt.Selected;
 				scell.Checked = !scell.Checked;
 			}
 			else
@@ -207,12 +209,12 @@ namespace LanlaNia.MobileApp.Droid
 		/// <summary>
 		/// The pop is posted so that it runs after the current click or menu handler returns. The
 		/// result joins the selected values in Options order, for example "a,c", and is an empty
-		/// string when nothing is selected.
+		/// string when nothing is selected or there are no options.
 		/// </summary>
 		void SelectionDone()
 		{
 			new Handler(msg => {
-				NavigationManager.PopStep(3, string.Join(",", Options.Where(o => o.Selected).Select(o => o.Value).ToArray()));
+				NavigationManager.PopStep(3, string.Join(",", Options?.Where(o => o.Selected).Select(o => o.Value).ToArray() ?? new string[0]));
 			}).SendEmptyMessage(0);
 		}
 

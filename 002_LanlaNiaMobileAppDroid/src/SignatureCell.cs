@@ -98,7 +98,8 @@ namespace LanlaNia.MobileApp.Droid
 			if (Value != null && Value.StorageGuid == guid && progress == 100)
 			{
 				DownloadManager.Instance.OnDownloadProgress -= DownloadManager_OnDownloadProgress;
-				UpdateUI();
+				// Forced, because the path of the downloaded file is the one already stored.
+				UpdateUI(true);
 			}
 		}
 

@@ -147,7 +147,7 @@ namespace LanlaNia.MobileApp.Droid
 					renderer.WriteChildren(obj.Inline);
 				else
 					if (obj.Lines.Lines != null)
-					for (int i = 0; i < obj.Lines.Lines.Length; i++)
+					for (int i = 0; i < obj.Lines.Count; i++)
 					{
 						renderer.Append(obj.Lines.Lines[i].ToString());
 						renderer.Append("\n");

@@ -46,7 +46,7 @@ namespace LanlaNia.MobileApp.Droid
 
 			string value = field.GetStringValue();
 			string href = null;
-			// An empty value yields no link and leaves the previous text in the view.
+			// An empty value yields no link and clears the text of a previous field.
 			if (!String.IsNullOrEmpty(value))
 			{
 				href = (field as IHrefField)?.Href;
@@ -64,6 +64,8 @@ namespace LanlaNia.MobileApp.Droid
 				var text = OSUtilities.Append(new SpannableStringBuilder(), value, new CharacterStyle[] { new RunIntentSpan(intent) });
 				textView.SetText(new SpannableString(text), TextView.BufferType.Spannable);
 			}
+			else
+				textView.Text = value;
 		}
 
 		private Intent CreateClickIntent(string href)

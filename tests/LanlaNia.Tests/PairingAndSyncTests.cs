@@ -18,9 +18,11 @@ namespace LanlaNia.Tests
 		public async Task LoginPairsOnTheChosenSite()
 		{
 			using var server = await Server.Start(443);
-			var screen = await Phone.Fresh("tap loginButton", "type emailText ann@taskserver.example", "type passwordText wrong", "tap loginButton", "screen",
+			var screen = await Phone.Fresh("offline", "tap loginButton", "type emailText ann@taskserver.example", "type passwordText wrong", "tap loginButton", "screen", "back", "online",
+				"tap loginButton", "type emailText ann@taskserver.example", "type passwordText wrong", "tap loginButton", "screen",
 				"type passwordText field-work", "tap loginButton", "screen", "tap tasks2.taskserver.example", "wait", "screen", "drawer");
 			Assert.Contains("passwordLayout TextInputLayout hint \"Password\" error \"The e-mail address or password is incorrect.\"", screen);
+			Assert.Contains("error \"No connection to the server. Check the network and try again.\"", screen);
 			Assert.Contains("dialog \"Select a site\"\n  item 1: www.taskserver.example\n  item 2: tasks2.taskserver.example", screen);
 			Assert.Contains("row 1: Service visit | 12 Main St, Springfield", screen);
 			Assert.DoesNotContain("Report a defect", screen);
@@ -63,10 +65,10 @@ namespace LanlaNia.Tests
 			server.Put("meter.xml", Job("Read meter: 5 Elm St"));
 			await phone.Run("refresh", "wait");
 			var inbox = await phone.Run("screen");
-			server.Put("gate.xml", Alert("Gate code changed"));
-			var alerts = await phone.Run("drawer", "tap menu_sticky_board", "refresh", "wait", "screen");
+			server.Put("gate.xml", Alert("Gate code changed:\n\n    4711"));
+			var alerts = await phone.Run("drawer", "tap menu_sticky_board", "offline", "online", "refresh", "wait", "screen");
 			Assert.Contains("RecyclerView, 2 rows\n    row 1: Read meter | 5 Elm St", inbox);
-			Assert.Contains("title \"Alerts\"\n  table RecyclerView, 2 rows\n    row 1: Gate code changed", alerts);
+			Assert.Contains("title \"Alerts\"\n  table RecyclerView, 2 rows\n    row 1: Gate code changed:\\n\\n4711\\n | ", alerts);
 		}
 
 		[Fact]
@@ -140,9 +142,11 @@ namespace LanlaNia.Tests
 		{
 			using var server = await Server.Start();
 			File.WriteAllText(Path.Combine(server.Data, "updateURL.txt"), "https://updates.taskserver.example/lanlania.apk\n");
-			var screen = await Phone.Fresh([.. server.Pair, "screen", "tap Banner", "screen"]);
+			var screen = await Phone.Fresh([.. server.Pair, "screen", "tap Banner", "screen", "back", "drawer", "tap menu_sticky_board", "refresh", "wait", "tap alertBanner", "back", "screen"]);
 			Assert.Contains("Banner TextView \"A new version of the app is available. Tap to update.\"", screen);
 			Assert.Contains("activity ExternalActivity\ntitle \"android.intent.action.VIEW https://updates.taskserver.example/lanlania.apk\"", screen);
+			// One tap on the alerts board's banner opens the update once, however often the state changed.
+			Assert.StartsWith("> screen\nactivity MainActivity\ntitle \"Alerts\"", screen[screen.LastIndexOf("> screen")..]);
 		}
 
 		[Fact]

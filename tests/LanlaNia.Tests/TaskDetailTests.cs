@@ -71,9 +71,10 @@ namespace LanlaNia.Tests
 			using var s = await Start(F("select", "brand", "", "<option value='acme'>ACME</option><option value='globex'>Globex</option>")
 				+ F("select", "model", "match1='brand'", "<option value='a1' match1='acme'>A-1</option><option value='g7' match1='globex'>G-7</option>")
 				+ F("radio", "pay", "selected='card'", "<option value='cash'>Cash</option><option value='card'>Card</option>")
-				+ F("flags", "parts", "", string.Concat(Enumerable.Range(1, 9).Select(i => $"<option value='p{i}'>Part {i}</option>"))));
+				+ F("flags", "parts", "", string.Concat(Enumerable.Range(1, 9).Select(i => $"<option value='p{i}'>Part {i}</option>"))) + F("flags", "none"));
 			var screen = await Phone.Fresh([.. s.Pair, "tap Fields", "tap row 1 AppCompatTextView", "tap Globex", "tap row 2 AppCompatTextView", "screen", "tap G-7", "tap row 3 AppCompatTextView", "tap Cash",
-				"tap row 4 AppCompatTextView", "type action_search 9", "screen", "tap Part 9", "type action_search", "tap Part 2", "menu action_done", "back", "tap Fields", "screen", .. Send]);
+				"tap row 4 AppCompatTextView", "type action_search 9", "screen", "tap Part 9", "type action_search", "tap Part 2", "menu action_done", "tap row 5 AppCompatTextView", "rotate", "menu action_done",
+				"back", "tap Fields", "screen", .. Send]);
 			Assert.Contains("title \"Select model\"\n  - RecyclerView, 2 rows\n    row 1:  [- AppCompatCheckedTextView \"(none)\" checked]\n    row 2:  [- AppCompatCheckedTextView \"G-7\" unchecked]", screen);
 			Assert.Contains("title \"Select parts\"\n  - RecyclerView, 1 rows\n    row 1:  [- AppCompatCheckedTextView \"Part 9\" unchecked]", screen);
 			Assert.Contains("row 4: parts | Part 2, Part 9", screen);

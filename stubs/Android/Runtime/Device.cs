@@ -9,7 +9,7 @@ using Android.Stubs;
 
 namespace Android.Locations
 {
-	public enum Accuracy { NoRequirement = 0, Fine = 1, Coarse = 2 }
+	public enum Accuracy { NoRequirement = 0, Fine = 1, Coarse = 2, High = 3 }
 	public enum Availability { OutOfService = 0, TemporarilyUnavailable = 1, Available = 2 }
 
 	public class Criteria : Java.Lang.Object
@@ -52,8 +52,9 @@ namespace Android.Locations
 		public bool IsProviderEnabled(string provider) { return HostEnabledProviders.Contains(provider); }
 		public IList<string> GetProviders(Criteria criteria, bool enabledOnly)
 		{
-			var acc = criteria?.HorizontalAccuracy != Accuracy.NoRequirement ? criteria.HorizontalAccuracy : criteria?.Accuracy ?? Accuracy.NoRequirement;
-			var list = acc == Accuracy.Fine ? new List<string> { GpsProvider } : new List<string> { GpsProvider, NetworkProvider };
+			// As on Android, horizontal accuracy counts in levels (1 low, 2 medium, 3 high): only high, or an overall fine accuracy, takes the GPS alone.
+			var gpsOnly = criteria != null && (criteria.HorizontalAccuracy == Accuracy.High || criteria.Accuracy == Accuracy.Fine);
+			var list = gpsOnly ? new List<string> { GpsProvider } : new List<string> { GpsProvider, NetworkProvider };
 			return enabledOnly ? list.Where(IsProviderEnabled).ToList() : list;
 		}
 		public string GetBestProvider(Criteria criteria, bool enabledOnly) { return GetProviders(criteria, enabledOnly).FirstOrDefault(); }
