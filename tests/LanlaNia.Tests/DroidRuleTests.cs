@@ -31,8 +31,7 @@ namespace LanlaNia.Tests
 		[InlineData("", ZXing.BarcodeFormat.All_1D | ZXing.BarcodeFormat.AZTEC | ZXing.BarcodeFormat.DATA_MATRIX | ZXing.BarcodeFormat.QR_CODE)]
 		public void ScannerFormatFollowsTheBarcodeType(string type, ZXing.BarcodeFormat format)
 		{
-			var task = TaskList.ReadFromApi("<jobs><job guid=\"0b7c7b3a4c0e4f5e9a1d2c3b4a596871\" created=\"2025-01-15T09:00:00Z\"><task><form label=\"x\">"
-				+ "<field type=\"barcode\" id=\"b\" label=\"B\" barcode=\"" + type + "\"></field></form></task></job></jobs>").Tasks.Single();
+			var task = JobsDocumentTests.Form("<field type=\"barcode\" id=\"b\" label=\"B\" barcode=\"" + type + "\"></field>");
 			Assert.Equal(format, OSUtilities.GetBarcodeFormat((BarcodeField)task.GetField("b")));
 		}
 

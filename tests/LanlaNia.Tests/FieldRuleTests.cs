@@ -82,16 +82,14 @@ namespace LanlaNia.Tests
 			Assert.Null(model.Value);
 			Assert.Equal(new[] { "", "g7" }, Array.ConvertAll(model.GetRuntimeOptions(), o => o.Value));
 			// Options with a match list in a field without one are all offered.
-			var free = (SelectField)TaskList.ReadFromApi("<jobs><job guid=\"0b7c7b3a4c0e4f5e9a1d2c3b4a596871\" created=\"2025-01-15T09:00:00Z\"><task><form label=\"x\">"
-				+ "<field type=\"select\" id=\"s\" label=\"S\"><option value=\"a\" match1=\"x\">A</option></field></form></task></job></jobs>").Tasks[0].GetField("s");
+			var free = (SelectField)JobsDocumentTests.Form("<field type=\"select\" id=\"s\" label=\"S\"><option value=\"a\" match1=\"x\">A</option></field>").GetField("s");
 			Assert.Equal(new[] { "", "a" }, Array.ConvertAll(free.GetRuntimeOptions(), o => o.Value));
 		}
 
 		[Fact]
 		public void NegativePrecisionKeepsUpToSixDecimals()
 		{
-			var field = TaskList.ReadFromApi("<jobs><job guid=\"0b7c7b3a4c0e4f5e9a1d2c3b4a596871\" created=\"2025-01-15T09:00:00Z\"><task><form label=\"x\">"
-				+ "<field type=\"number\" id=\"n\" label=\"N\" precision=\"-1\">2.5</field></form></task></job></jobs>").Tasks[0].GetField("n");
+			var field = JobsDocumentTests.Form("<field type=\"number\" id=\"n\" label=\"N\" precision=\"-1\">2.5</field>").GetField("n");
 			Assert.Equal(2.5m, field.Value);
 			Assert.True(field.SetValue("1.23456789", Culture, TimeZoneInfo.Utc));
 			Assert.Equal("1.234568", field.GetStringValue(Culture, TimeZoneInfo.Utc));

@@ -15,6 +15,10 @@ namespace LanlaNia.Tests
 
 		internal static Task Visit() => Read().Tasks[0];
 
+		// The one task of a jobs document whose form holds these fields.
+		internal static Task Form(string fields) => TaskList.ReadFromApi("<jobs><job guid=\"0b7c7b3a4c0e4f5e9a1d2c3b4a596871\" created=\"2025-01-15T09:00:00Z\"><task><form label=\"x\">"
+			+ fields + "</form></task></job></jobs>").Tasks.Single();
+
 		internal static TaskRecord Stored(Task task)
 		{
 			var record = task.ToTaskRecord();
@@ -81,9 +85,7 @@ namespace LanlaNia.Tests
 		[Fact]
 		public void SelfClosingMultilineFieldHoldsAValue()
 		{
-			var list = TaskList.ReadFromApi("<jobs><job guid=\"0b7c7b3a4c0e4f5e9a1d2c3b4a596871\" created=\"2025-01-15T09:00:00Z\"><task><form label=\"x\">"
-				+ "<field type=\"multiline\" id=\"m\" label=\"M\" mode=\"required\"/></form></task></job></jobs>");
-			var task = list.Tasks.Single();
+			var task = Form("<field type=\"multiline\" id=\"m\" label=\"M\" mode=\"required\"/>");
 			Assert.Null(task.GetField("m").Value);
 			Assert.True(task.VerifyFields());
 			Assert.Equal("This field is required.", task.GetField("m").ErrorMessage);
