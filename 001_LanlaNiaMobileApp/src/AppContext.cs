@@ -210,7 +210,7 @@ namespace LanlaNia.MobileApp
 			var log = Services.TryGet<IDebugLog>();
 
 			var networkError = false;
-			var receiveSucceded = true;
+			var receiveSucceeded = true;
 			Tuple<int, int> newCounts = Tuple.Create(0, 0);
 
 			if (State == AppContextState.NotPaired)
@@ -263,7 +263,7 @@ namespace LanlaNia.MobileApp
 								{
 									hasError = true;
 									networkError |= LogErrorFiltered(e);
-									receiveSucceded = false;
+									receiveSucceeded = false;
 								}
 
 								if (State == AppContextState.NotPaired)
@@ -359,7 +359,7 @@ namespace LanlaNia.MobileApp
 
 				// (-1, -1) tells the caller that the download failed, as opposed to bringing
 				// nothing new.
-				return receiveSucceded ? newCounts : Tuple.Create(-1, -1);
+				return receiveSucceeded ? newCounts : Tuple.Create(-1, -1);
 			}
 		}
 

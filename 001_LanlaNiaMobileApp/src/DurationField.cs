@@ -144,7 +144,7 @@ namespace LanlaNia.MobileApp
       /// <summary>
       /// An optional number followed by an optional unit word, e.g. "1.5 h" or "30mins".
       /// </summary>
-      protected static readonly Regex rgEx1 = new Regex(@"^(?<number>(.*?))\s*
+      protected static readonly Regex rgNumberWithUnit = new Regex(@"^(?<number>(.*?))\s*
 			(?<unit>(
 			(d|days|day|dys|dy|dd)|
 			(h|hours|hour|hrs|hr|hh)|
@@ -155,7 +155,7 @@ namespace LanlaNia.MobileApp
       /// Separated forms like "1:30", "2.01:30:15" or "1:30:15.5"; any single character is matched
       /// as separator, and the code then accepts only ':'.
       /// </summary>
-      protected static readonly Regex rgEx2 = new Regex(@"^((?<day>\d+)\.)?(?<hour>\d+)?(?<sep1>.)(?<minute>\d+)((?<sep2>.)(?<second>[0-5]?\d)(\.(?<ms>\d{1,7}))?)?$", RegexOptions.IgnorePatternWhitespace | RegexOptions.Singleline | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase);
+      protected static readonly Regex rgSeparatedParts = new Regex(@"^((?<day>\d+)\.)?(?<hour>\d+)?(?<sep1>.)(?<minute>\d+)((?<sep2>.)(?<second>[0-5]?\d)(\.(?<ms>\d{1,7}))?)?$", RegexOptions.IgnorePatternWhitespace | RegexOptions.Singleline | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase);
 
       public static bool ParseImpl(string input, int precision, string format, CultureInfo culture, out TimeSpan? value)
       {
@@ -188,7 +188,7 @@ namespace LanlaNia.MobileApp
          {
             // Первый шанс - нам дали формат с наименованием и, возможно, числом
             bool parsed = true;
-            var match = rgEx1.Match(input);
+            var match = rgNumberWithUnit.Match(input);
             if (match.Success && decimal.TryParse(match.Result("${number}"),
                NumberStyles.AllowDecimalPoint, culture, out decimal val))
             {
@@ -233,7 +233,7 @@ namespace LanlaNia.MobileApp
             else
             {
                // Второй шанс - нам дали формат с разделителями
-               match = rgEx2.Match(input);
+               match = rgSeparatedParts.Match(input);
                if (match.Success)
                {
                   string sep1 = match.Result("${sep1}");

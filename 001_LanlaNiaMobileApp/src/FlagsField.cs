@@ -66,7 +66,7 @@ namespace LanlaNia.MobileApp
 			return GetRuntimeOptions(false, true, value);
 		}
 
-		protected override void DependendValueChanged(TaskField field)
+		protected override void DependentValueChanged(TaskField field)
 		{
 			// The selection is cleared only when the changed field is one listed in Matches, and
 			// the parent is then notified.

@@ -26,15 +26,15 @@ namespace LanlaNia.MobileApp
 
 			if (!String.IsNullOrEmpty(response))
 			{
-				const char separator1 = '\n', separator2 = ';';
+				const char lineSeparator = '\n', fieldSeparator = ';';
 
-				var entries = response.Split(separator1);
+				var entries = response.Split(lineSeparator);
 				var result = new PairingData[entries.Length];
 
 				for (int i = 0; i < result.Length; i++)
 				{
 					var str = entries[i];
-					var index = str.IndexOf(separator2);
+					var index = str.IndexOf(fieldSeparator);
 					if (index < 0 || !Guid.TryParseExact(str.Substring(0, index), "N", out var guid))
 						throw new FormatException("Invalid server response");
 					var domain = str.Substring(index + 1);

@@ -75,7 +75,7 @@ namespace LanlaNia.MobileApp
       /// </summary>
       private static Regex grNumericFormatEscapes = new Regex(@"[0#.,%‰\'\"";]|[eE][+-]0", RegexOptions.ExplicitCapture);
 
-      public static string ToString(decimal? parsed, NumericValueType valueType, int precision, bool use100sep, bool zeroValues, UnitPosition unitPosition, string unit, CultureInfo culture)
+      public static string ToString(decimal? parsed, NumericValueType valueType, int precision, bool useThousandsSeparator, bool zeroValues, UnitPosition unitPosition, string unit, CultureInfo culture)
       {
          if (!parsed.HasValue)
             return string.Empty;
@@ -88,7 +88,7 @@ namespace LanlaNia.MobileApp
          if (decPlaces < 0)
             decPlaces = 6;
 
-         if (use100sep)
+         if (useThousandsSeparator)
             format.Append("#,");
          format.Append(zeroValues ? '0' : '#');
 

@@ -34,7 +34,7 @@ namespace LanlaNia.MobileApp
       /// <summary>
       /// Called when a field named in Matches changes its value.
       /// </summary>
-      protected abstract void DependendValueChanged(TaskField field);
+      protected abstract void DependentValueChanged(TaskField field);
 
       public class SelectedOption
       {
@@ -62,7 +62,7 @@ namespace LanlaNia.MobileApp
             {
                TaskField fiDep = parent.GetField(cln);
                if (fiDep != null)
-                  fiDep.NotifyValueChanged += DependendValueChanged;
+                  fiDep.NotifyValueChanged += DependentValueChanged;
             }
          }
 
@@ -78,8 +78,8 @@ namespace LanlaNia.MobileApp
          if (Matches != null)
          {
             matches = new string[Matches.Length];
-            for (int waym = 0; waym < Matches.Length; waym++)
-               matches[waym] = Parent.GetField(Matches[waym])?.GetEditStringValue(CultureInfo.InvariantCulture, TimeZoneInfo.Local) ?? "";
+            for (int i = 0; i < Matches.Length; i++)
+               matches[i] = Parent.GetField(Matches[i])?.GetEditStringValue(CultureInfo.InvariantCulture, TimeZoneInfo.Local) ?? "";
          }
 
          bool isSelected = false;
@@ -198,7 +198,7 @@ namespace LanlaNia.MobileApp
          return GetRuntimeOptions(true, false, new string[] { (string)Value });
       }
 
-      protected override void DependendValueChanged(TaskField field)
+      protected override void DependentValueChanged(TaskField field)
       {
          // A dependency change clears the choice, because the earlier choice may not be offered
          // under the new filter.

@@ -170,13 +170,13 @@ namespace LanlaNia.MobileApp
 		/// </summary>
 		public void SetError(string key, string error, string input)
 		{
-			var ret = this.Storage[key];
-			if (ret.Error == null && error != null)
+			var item = this.Storage[key];
+			if (item.Error == null && error != null)
 				this.ErrorCount++;
-			else if (ret.Error != null && error == null)
+			else if (item.Error != null && error == null)
 				this.ErrorCount--;
-			ret.Error = error;
-			ret.Input = input;
+			item.Error = error;
+			item.Input = input;
 		}
 
 		public void AddValue(string key, FieldType type, bool readOnly, object value)
