@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using Newtonsoft.Json;
@@ -830,7 +831,7 @@ namespace LanlaNia.MobileApp
 		{
 			if (Options != null)
 			{
-				return string.Join(culture.TextInfo.ListSeparator, System.Linq.Enumerable.Select(Options, option => option.Text));
+				return string.Join(culture.TextInfo.ListSeparator, Options.Select(option => option.Text));
 			}
 			return string.Empty;
 		}

@@ -67,7 +67,7 @@ namespace LanlaNia.MobileApp
 
 			var thisAssemblyTypeInfo = typeof(AppContext).GetTypeInfo();
 
-			// Create SqlIte file
+			// Create SQLite file
 			using (var outputStream = File.Create(dbPath))
 			{
 				// Overwrites the database with an embedded older snapshot, so the next TryInit
@@ -450,7 +450,7 @@ namespace LanlaNia.MobileApp
 			{
 				var resultTasks = await SubmitTasks(token);
 				// -1 from either part wins; otherwise the failure counts add up.
-				result = ((resultTasks == -1)) ? -1 : (result + resultTasks);
+				result = (resultTasks == -1) ? -1 : (result + resultTasks);
 			}
 
 			return result;
@@ -658,7 +658,7 @@ namespace LanlaNia.MobileApp
 							var typeName = e.GetType().Name;
 							if (typeName.EndsWith("Exception")) typeName = typeName.Substring(0, typeName.Length - 9);
 							var message = "An error occured while sending " + stage + "\r\n\r\n" + typeName + ": " + e.Message;
-							connection.Execute("update tasks set hasErrors = ?, sendError = ? where id = ? and state = ?", (int)1, message, record.Id, (int)TaskState.Outbox);
+							connection.Execute("update tasks set hasErrors = ?, sendError = ? where id = ? and state = ?", 1, message, record.Id, (int)TaskState.Outbox);
 						}
 					}
 					catch (Exception e2)
@@ -1033,7 +1033,7 @@ namespace LanlaNia.MobileApp
 						OnUpdateAvailable?.Invoke();
 					}
 
-					return Tuple.Create<int, int>(newTaskCount, newAlertCount);
+					return Tuple.Create(newTaskCount, newAlertCount);
 				}
 				else
 				{
@@ -1458,7 +1458,7 @@ namespace LanlaNia.MobileApp
 				// thread must not open a second LockedConnection while it still holds one.
 				var enter = forWrite ? (Func<int, bool>)connectionReaderWriterLock.TryEnterWriteLock : connectionReaderWriterLock.TryEnterReadLock;
 				var exit = forWrite ? (System.Action)connectionReaderWriterLock.ExitWriteLock : connectionReaderWriterLock.ExitReadLock;
-				// Waits at most ConnectionTimeout ms (5000), then fails as a SQLite Locked error.
+				// Waits at most ConnectionTimeout ms, then fails as a SQLite Locked error.
 				if (!enter(ConnectionTimeout))
 				{
 					throw SQLiteException.New(SQLite3.Result.Locked, "Connection timeout");

@@ -42,7 +42,7 @@ namespace LanlaNia.MobileApp
         protected override bool ParseValue(string input, CultureInfo culture, TimeZoneInfo timeZone)
         {
             // Only exactly "1" means checked; anything else, including "true", is unchecked.
-            Value = (input == "1" && input != "" && input != "0");
+            Value = input == "1";
             return true;
         }
 

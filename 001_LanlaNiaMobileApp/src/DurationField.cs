@@ -244,8 +244,6 @@ namespace LanlaNia.MobileApp
                      {
                         string day = match.Result("${day}");
                         string hour = match.Result("${hour}");
-                        string minute = match.Result("${minute}");
-                        string second = match.Result("${second}");
 
                         int d, h, m, s;
                         int.TryParse(match.Result("${day}"), out d);

@@ -103,7 +103,7 @@ namespace LanlaNia.MobileApp
 				}
 				if (list.Count != 0)
 				{
-					values = System.Linq.Enumerable.Select(list, o => o.Value).ToArray();
+					values = list.Select(o => o.Value).ToArray();
 				}
 				// Read-only fields show only the selected items as their options; editable ones
 				// read the full option list next.

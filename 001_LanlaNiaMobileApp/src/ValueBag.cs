@@ -77,7 +77,7 @@ namespace LanlaNia.MobileApp
 						case FieldType.Checkbox:
 							// Writes "1" only when the stored value is boolean true; null or false
 							// gives "0".
-							writer.WriteString((bool)true.Equals(v.Value.Value) ? "1" : "0");
+							writer.WriteString(true.Equals(v.Value.Value) ? "1" : "0");
 							break;
 						case FieldType.Date:
 							writer.WriteString(((DateTimeOffset?)v.Value.Value)?.ToString("d", CultureInfo.InvariantCulture));
