@@ -248,7 +248,7 @@ namespace LanlaNia.MobileApp.Droid
             }
         }
 
-        private void OpenStore(object sender, EventArgs c)
+        private void OpenStore(object sender, EventArgs e)
         {
             OSUtilities.OpenStore(this);
         }

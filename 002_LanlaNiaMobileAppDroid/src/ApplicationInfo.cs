@@ -60,14 +60,14 @@ namespace LanlaNia.MobileApp.Droid
 
             // The database and both queues live under MyDocuments, while finished files go under
             // CacheDir, which the system may clear; a download moved there can disappear later.
-            var externalStoragePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
+            var documentsPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
             var cachePath = context.CacheDir.AbsolutePath;
-            DatabasePath = Path.Combine(externalStoragePath, "cache.sqlite3");
+            DatabasePath = Path.Combine(documentsPath, "cache.sqlite3");
             // The queue paths are only combined here and never created; the download code expects
             // DownloadQueuePath to exist.
             FileCachePath = Path.Combine(cachePath, "DownloadedFiles");
-            DownloadQueuePath = Path.Combine(externalStoragePath, "FilesToDownload");
-            UploadQueuePath = Path.Combine(externalStoragePath, "FilesToUpload");
+            DownloadQueuePath = Path.Combine(documentsPath, "FilesToDownload");
+            UploadQueuePath = Path.Combine(documentsPath, "FilesToUpload");
         }
 
         string IApplicationInfo.AppName => AppName;

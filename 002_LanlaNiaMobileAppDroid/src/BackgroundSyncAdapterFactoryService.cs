@@ -55,12 +55,12 @@ namespace LanlaNia.MobileApp.Droid {
 
 				string description = context.ApplicationInfo.LoadLabel(context.PackageManager);
 				string notificationChannelId = context.ApplicationInfo.PackageName + ".newTasksAlerts";
-				Intent intent1 = new Intent(context, typeof(MainActivity)).PutExtra("boxType", (int)TaskState.Inbox);
-				Intent intent2 = new Intent(context, typeof(MainActivity)).PutExtra("boxType", (int)TaskState.Sticky);
+				Intent inboxIntent = new Intent(context, typeof(MainActivity)).PutExtra("boxType", (int)TaskState.Inbox);
+				Intent alertsIntent = new Intent(context, typeof(MainActivity)).PutExtra("boxType", (int)TaskState.Sticky);
 				// Request codes 1 and 2 keep the two PendingIntents distinct. With the same code,
 				// UpdateCurrent would overwrite the first one's extras.
-				PendingIntent pendingIntent1 = PendingIntent.GetActivity(context, 1, intent1, PendingIntentFlags.UpdateCurrent);
-				PendingIntent pendingIntent2 = PendingIntent.GetActivity(context, 2, intent2, PendingIntentFlags.UpdateCurrent);
+				PendingIntent inboxPendingIntent = PendingIntent.GetActivity(context, 1, inboxIntent, PendingIntentFlags.UpdateCurrent);
+				PendingIntent alertsPendingIntent = PendingIntent.GetActivity(context, 2, alertsIntent, PendingIntentFlags.UpdateCurrent);
 				// Tapping the notification opens alerts when there are no inbox items, and the
 				// inbox otherwise.
 				NotificationCompat.Builder builder = new NotificationCompat.Builder(context, notificationChannelId)
@@ -69,12 +69,12 @@ namespace LanlaNia.MobileApp.Droid {
 					.SetAutoCancel(true)
 					.SetDefaults((int)NotificationDefaults.Sound)
 					.SetPriority((int)NotificationPriority.Default)
-					.SetContentIntent(counts.Item1 == 0 ? pendingIntent2 : pendingIntent1);
+					.SetContentIntent(counts.Item1 == 0 ? alertsPendingIntent : inboxPendingIntent);
 
 				// When both boxes have items, actions let the user pick which box to open.
 				if (counts.Item1 > 0 && counts.Item2 > 0) {
-					builder.AddAction(0, Properties.Res.TitleInbox, pendingIntent1)
-						.AddAction(0, Properties.Res.TitleAlerts, pendingIntent2);
+					builder.AddAction(0, Properties.Res.TitleInbox, inboxPendingIntent)
+						.AddAction(0, Properties.Res.TitleAlerts, alertsPendingIntent);
 				}
 				// From Nougat the system shows the app label itself, so the text becomes the
 				// title.

@@ -63,9 +63,9 @@ namespace LanlaNia.MobileApp.Droid
       if (granted) {
         NotifyIfNeeded ();
         // The scan result comes back through Parent keyed by FieldId and ScanRequestCode.
-        var scanActivity = new Intent(Parent.Context, typeof(ScanBarcodeActivity));
-        scanActivity.PutExtra("format", (int)barcodeFormat);
-        Parent.StartActivityForResult(FieldId, scanActivity, ScanBarcodeActivity.ScanRequestCode);
+        var scanIntent = new Intent(Parent.Context, typeof(ScanBarcodeActivity));
+        scanIntent.PutExtra("format", (int)barcodeFormat);
+        Parent.StartActivityForResult(FieldId, scanIntent, ScanBarcodeActivity.ScanRequestCode);
       } else {
         PermissionRequester.CheckPermissions (new[] { Android.Manifest.Permission.Camera, Android.Manifest.Permission.Flashlight },
           Parent,

@@ -558,16 +558,16 @@ namespace LanlaNia.MobileApp.Droid
 
     class DeleteItemTouchHelperCallback : ItemTouchHelper.SimpleCallback
     {
-      private BoxViewFragment context;
+      private BoxViewFragment fragment;
       // we want to cache these and not allocate anything repeatedly in the onChildDraw method
       private Drawable background;
       private Drawable xMark;
       private int xMarkMargin;
       private bool initialized;
 
-      public DeleteItemTouchHelperCallback (BoxViewFragment context) : base (0, ItemTouchHelper.Left)
+      public DeleteItemTouchHelperCallback (BoxViewFragment fragment) : base (0, ItemTouchHelper.Left)
       {
-        this.context = context;
+        this.fragment = fragment;
       }
 
       private void Init (Context context)
@@ -589,7 +589,7 @@ namespace LanlaNia.MobileApp.Droid
         if (viewHolder.AdapterPosition == -1)
           return 0;
         var row = viewHolder.AdapterPosition;
-        if (!context.CanDeleteRow (row))
+        if (!fragment.CanDeleteRow (row))
           return 0;
         return base.GetSwipeDirs (recyclerView, viewHolder);
       }
@@ -597,7 +597,7 @@ namespace LanlaNia.MobileApp.Droid
       public override void OnSwiped (RecyclerView.ViewHolder viewHolder, int direction)
       {
         var row = viewHolder.AdapterPosition;
-        context.DeleteRow (row);
+        fragment.DeleteRow (row);
       }
 
       public override void OnChildDraw (Canvas c, RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder, float dX, float dY, int actionState, bool isCurrentlyActive)

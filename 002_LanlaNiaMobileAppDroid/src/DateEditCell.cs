@@ -19,7 +19,7 @@ namespace LanlaNia.MobileApp.Droid
     public DateEditCell(ViewGroup parent) : base(parent)
     {
       textView.SetBackgroundResource(Resource.Drawable.spinner_background);
-      textView.Click += EditText_Click;
+      textView.Click += TextView_Click;
       // Not focusable, so a tap opens the picker instead of a keyboard.
       textView.Focusable = false;
     }
@@ -31,7 +31,7 @@ namespace LanlaNia.MobileApp.Droid
       textView.Text = field.GetStringValue();
     }
 
-    private void EditText_Click(object sender, EventArgs e)
+    private void TextView_Click(object sender, EventArgs e)
     {
       if (!ReadOnly)
       {

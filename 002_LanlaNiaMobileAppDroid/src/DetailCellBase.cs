@@ -59,7 +59,7 @@ namespace LanlaNia.MobileApp.Droid
             }
         }
 
-        protected Drawable LoadNavignationMark()
+        protected Drawable LoadNavigationMark()
         {
             return OSUtilities.LoadTinted(ItemView.Context, Resource.Drawable.arrow_gray, Android.Resource.Attribute.TextColorSecondary);
         }

@@ -119,7 +119,7 @@ namespace LanlaNia.MobileApp.Droid
             var startedAnyway = false;
             // Files whose names are not an "N" GUID are skipped; the rest start in creation-time
             // order, oldest first.
-            var guids = Directory.GetFiles(ApplicationInfo.DownloadQueuePath, "*")
+            var tasks = Directory.GetFiles(ApplicationInfo.DownloadQueuePath, "*")
                 .Select(fileName => new { fileName, guid = ParseFileName(fileName) })
                 .Where(c => c.guid != Guid.Empty)
                 .Select(c => new { c, fi = new FileInfo(c.fileName) })
@@ -131,10 +131,10 @@ namespace LanlaNia.MobileApp.Droid
                     Token = token,
                 });
 
-            foreach (var guid in guids)
+            foreach (var task in tasks)
             {
                 // True if at least one new job was enqueued by this pass.
-                startedAnyway |= StartDownload(guid.Guid, guid.FileName);
+                startedAnyway |= StartDownload(task.Guid, task.FileName);
             }
             return startedAnyway;
         }

@@ -20,7 +20,7 @@ namespace LanlaNia.MobileApp.Droid {
 		/// Milliseconds between the .NET epoch and the Unix epoch. Subtracting it turns
 		/// DateTimeOffset ticks into the Unix milliseconds that Location.Time uses.
 		/// </summary>
-		private const long kUnixTimeBaseTicks = 62135596800000L;
+		private const long kUnixTimeBaseMilliseconds = 62135596800000L;
 
 		private static LocationManager Instance = new LocationManager();
 
@@ -124,7 +124,7 @@ namespace LanlaNia.MobileApp.Droid {
 						Latitude = 50,
 						Longitude = 30,
 						Accuracy = 10,
-						Time = DateTimeOffset.UtcNow.Ticks / TimeSpan.TicksPerMillisecond - kUnixTimeBaseTicks
+						Time = DateTimeOffset.UtcNow.Ticks / TimeSpan.TicksPerMillisecond - kUnixTimeBaseMilliseconds
 					});
 				} else {
 					return false;

@@ -622,9 +622,9 @@ namespace LanlaNia.MobileApp.Droid
 		/// </summary>
 		private string GetCountByType(Dictionary<TaskState, int> data, TaskState state)
 		{
-			var num = 0;
-			data?.TryGetValue(state, out num);
-			return num == 0 ? "" : num.ToString();
+			var count = 0;
+			data?.TryGetValue(state, out count);
+			return count == 0 ? "" : count.ToString();
 		}
 
 		private void UpdateCounts(Dictionary<TaskState, int> data)

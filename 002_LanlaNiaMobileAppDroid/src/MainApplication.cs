@@ -15,7 +15,7 @@ namespace LanlaNia.MobileApp.Droid
 	{
 		private const bool kResetToken = false;
 
-		public MainApplication(IntPtr handle, JniHandleOwnership transer) : base(handle, transer)
+		public MainApplication(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
 		{
 		}
 

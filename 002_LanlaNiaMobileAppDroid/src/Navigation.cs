@@ -659,7 +659,7 @@ namespace LanlaNia.MobileApp.Droid
                     else
                     {
                         new AlertDialog.Builder(this.Context).SetTitle(Res.TitleSelectDomain)
-                            .SetAdapter(new DomainGuidListAdatper(this.Context, result), (dialog, args) =>
+                            .SetAdapter(new DomainGuidListAdapter(this.Context, result), (dialog, args) =>
                             {
                                 Activity.Intent.PutExtra("Domain", result[args.Which].Domain);
                                 Activity.Intent.PutExtra("UserGuid", result[args.Which].UserGuid.ToString());
@@ -683,13 +683,13 @@ namespace LanlaNia.MobileApp.Droid
             }
         }
 
-        class DomainGuidListAdatper : ArrayAdapter<PairingData>
+        class DomainGuidListAdapter : ArrayAdapter<PairingData>
         {
             /// <summary>
             /// SimpleListItemChecked supplies the row layout. GetView replaces the default ToString
             /// text with the domain.
             /// </summary>
-            public DomainGuidListAdatper(Context context, PairingData[] data) : base(context, Android.Resource.Layout.SimpleListItemChecked, Android.Resource.Id.Text1, data) { }
+            public DomainGuidListAdapter(Context context, PairingData[] data) : base(context, Android.Resource.Layout.SimpleListItemChecked, Android.Resource.Id.Text1, data) { }
 
             public override View GetView(int position, View convertView, ViewGroup parent)
             {

@@ -64,10 +64,10 @@ namespace LanlaNia.MobileApp.Droid
 		}
 
         AndroidX.AppCompat.App.AppCompatActivity GetActivity() {
-            var context = Context as Fragment;
-            if (context == null)
+            var fragment = Context as Fragment;
+            if (fragment == null)
                 return (AndroidX.AppCompat.App.AppCompatActivity)Context;
-            return (AndroidX.AppCompat.App.AppCompatActivity)context.Activity;
+            return (AndroidX.AppCompat.App.AppCompatActivity)fragment.Activity;
         }
 
 		private void Check() {

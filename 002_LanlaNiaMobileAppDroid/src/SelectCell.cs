@@ -21,7 +21,7 @@ namespace LanlaNia.MobileApp.Droid
 		{
 			ItemView.Clickable = true;
 			textView.Click += TextView_Click;
-			this.navigationMark = LoadNavignationMark();
+			this.navigationMark = LoadNavigationMark();
 		}
 
 		protected override void UpdateUI()

@@ -66,12 +66,12 @@ namespace LanlaNia.MobileApp.Droid
 					Options = new SelectFieldBase.SelectedOption[arr.Length];
 					for (int i = 0; i < arr.Length; i++)
 					{
-						var bldl = (Bundle)arr[i];
+						var bundle = (Bundle)arr[i];
 						Options[i] = new SelectFieldBase.SelectedOption {
-							Color = bldl.GetString("color"),
-							Text = bldl.GetString("text"),
-							Value = bldl.GetString("value"),
-							Selected = bldl.GetBoolean("selected")
+							Color = bundle.GetString("color"),
+							Text = bundle.GetString("text"),
+							Value = bundle.GetString("value"),
+							Selected = bundle.GetBoolean("selected")
 						};
 					}
 				}
@@ -90,12 +90,12 @@ namespace LanlaNia.MobileApp.Droid
 				for (var i = 0; i < arr.Length; i++)
 				{
 					var op = arr[i];
-					var bldl = new Bundle();
-					bldl.PutString("color", op.Color);
-					bldl.PutString("value", op.Value);
-					bldl.PutString("text", op.Text);
-					bldl.PutBoolean("selected", op.Selected);
-					bundles[i] = bldl;
+					var bundle = new Bundle();
+					bundle.PutString("color", op.Color);
+					bundle.PutString("value", op.Value);
+					bundle.PutString("text", op.Text);
+					bundle.PutBoolean("selected", op.Selected);
+					bundles[i] = bundle;
 				}
 				outState.PutParcelableArray("options", bundles);
 			}

@@ -108,14 +108,14 @@ namespace LanlaNia.MobileApp.Droid
 			UpdateUI(false);
 		}
 
-		protected void UpdateUI(bool initial)
+		protected void UpdateUI(bool force)
 		{
 			// Sometimes the sign cell is created during UI update (e.g. under scroll gesture), and if the image is loaded asynchronously with Picasso, it gets displayed distored.
 			Drawable drawable = null;
 			var newPath = OSUtilities.GetLocalFilePath(Value);
 			// The drawable is loaded synchronously and only when the path changes, so redraws
 			// don't reload the image.
-			if (initial || localPath != newPath)
+			if (force || localPath != newPath)
 			{
 				if (newPath != null)
 					drawable = Drawable.CreateFromPath(newPath );

@@ -18,7 +18,7 @@ namespace LanlaNia.MobileApp.Droid
     public TimeEditCell(ViewGroup parent) : base(parent)
     {
       textView.SetBackgroundResource(Resource.Drawable.spinner_background);
-      textView.Click += EditText_Click;
+      textView.Click += TextView_Click;
       textView.Focusable = false;
     }
 
@@ -29,7 +29,7 @@ namespace LanlaNia.MobileApp.Droid
       textView.Text = field.GetStringValue();
     }
 
-    private void EditText_Click(object sender, EventArgs e)
+    private void TextView_Click(object sender, EventArgs e)
     {
       if (!ReadOnly)
       {

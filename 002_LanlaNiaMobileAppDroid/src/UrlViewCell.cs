@@ -28,12 +28,12 @@ namespace LanlaNia.MobileApp.Droid
 			base.BindToField(field, readOnlyOverride);
 			switch (field)
 			{
-				case PhoneField f:
+				case PhoneField _:
 					Prefix = "tel:";
 					IntentAction = Intent.ActionDial;
 					break;
 
-				case EmailField f2:
+				case EmailField _:
 					Prefix = "mailto:";
 					IntentAction = Intent.ActionSendto;
 					break;
