@@ -204,8 +204,8 @@ namespace LanlaNia.MobileApp.Droid
                 switch (AppContext.State)
                 {
                     case AppContextState.NotPaired:
-                        // Request code 2222 starts pairing when the app is not yet initialized.
-                        Activity.StartActivityForResult(typeof(PairActivity), 2222);
+                        // Pairing starts when the device is not yet paired.
+                        Activity.StartActivityForResult(typeof(PairActivity), MainActivity.PAIR_UNPAIR_REQUEST);
                         break;
                     case AppContextState.Idle:
                         refresher.Refreshing = false;
@@ -344,7 +344,7 @@ namespace LanlaNia.MobileApp.Droid
                 timeView.Text = Utilities.FormatUtcDate(alert.Created, false);
                 // An alert with no icon of its own gets the same glyph as WarningIconId, and one
                 // without a colour is drawn in black.
-                iconView.SetImageDrawable(new IconDrawable(iconView.Context, alert.IconId != 0 ? char.ConvertFromUtf32(alert.IconId)[0] : '\uF0F3').SizeDp(36).Color(!string.IsNullOrEmpty(alert.Color) ? OSUtilities.ToUIColor(new RGBColor(alert.Color)) : Color.Black));
+                iconView.SetImageDrawable(new IconDrawable(iconView.Context, alert.IconId != 0 ? char.ConvertFromUtf32(alert.IconId)[0] : (char)WarningIconId).SizeDp(36).Color(!string.IsNullOrEmpty(alert.Color) ? OSUtilities.ToUIColor(new RGBColor(alert.Color)) : Color.Black));
 
                 if (!string.IsNullOrEmpty(alert.Error))
                 {
@@ -500,7 +500,7 @@ namespace LanlaNia.MobileApp.Droid
             }
 
             // Have to use a custom FontIconDrawable for Android <= 7 which does not handle compound (start/end/top/bottom) icon fonts correctly
-            private static readonly bool useIconCompatRender = (int)Android.OS.Build.VERSION.SdkInt < 26;
+            private static readonly bool useIconCompatRender = Build.VERSION.SdkInt < BuildVersionCodes.O;
         }
 
         public static class BackgroundTints
@@ -613,7 +613,7 @@ namespace LanlaNia.MobileApp.Droid
                 }
             }
 
-            static readonly bool PreLollipop = (int)Build.VERSION.SdkInt < (int)BuildVersionCodes.Lollipop;
+            static readonly bool PreLollipop = Build.VERSION.SdkInt < BuildVersionCodes.Lollipop;
             static readonly int[] DISABLED_STATE_SET = { -Android.Resource.Attribute.StateEnabled };
             static readonly int[] PRESSED_STATE_SET = { Android.Resource.Attribute.StatePressed };
             static readonly int[] FOCUSED_STATE_SET = { Android.Resource.Attribute.StateFocused };

@@ -42,7 +42,7 @@ namespace LanlaNia.MobileApp.Droid
     {
       base.UpdateUI();
       // Numeric-only symbologies get a number keypad; read-only cells take no input type.
-      editText.InputType = ReadOnly ? 0 : (barcodeFormat == BarcodeFormat.ITF || barcodeFormat == BarcodeFormat.EAN_8 || barcodeFormat == BarcodeFormat.EAN_13 || barcodeFormat == BarcodeFormat.UPC_A || barcodeFormat == BarcodeFormat.UPC_E) ? InputTypes.ClassNumber : InputTypes.ClassText;
+      editText.InputType = ReadOnly ? InputTypes.Null : (barcodeFormat == BarcodeFormat.ITF || barcodeFormat == BarcodeFormat.EAN_8 || barcodeFormat == BarcodeFormat.EAN_13 || barcodeFormat == BarcodeFormat.UPC_A || barcodeFormat == BarcodeFormat.UPC_E) ? InputTypes.ClassNumber : InputTypes.ClassText;
       // The scan button is hidden when there is no camera as well as when read-only.
       scanButton.Visibility = ReadOnly || !OSUtilities.HasCamera (scanButton.Context) ? ViewStates.Gone : ViewStates.Visible;
     }

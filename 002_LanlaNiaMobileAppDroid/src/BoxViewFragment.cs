@@ -371,7 +371,7 @@ namespace LanlaNia.MobileApp.Droid
         switch (AppContext.State) {
           case AppContextState.NotPaired:
             // Each state change while pairing is needed starts the pairing screen again.
-            Activity.StartActivityForResult (typeof (PairActivity), 2222);
+            Activity.StartActivityForResult (typeof (PairActivity), MainActivity.PAIR_UNPAIR_REQUEST);
             break;
           case AppContextState.Idle:
             refresher.Refreshing = false;
@@ -585,8 +585,8 @@ namespace LanlaNia.MobileApp.Droid
 
       public override int GetSwipeDirs (RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder)
       {
-        // -1 means the holder is no longer bound to an adapter row, e.g. mid-removal.
-        if (viewHolder.AdapterPosition == -1)
+        // NoPosition means the holder is no longer bound to an adapter row, e.g. mid-removal.
+        if (viewHolder.AdapterPosition == RecyclerView.NoPosition)
           return 0;
         var row = viewHolder.AdapterPosition;
         if (!fragment.CanDeleteRow (row))
@@ -603,7 +603,7 @@ namespace LanlaNia.MobileApp.Droid
       public override void OnChildDraw (Canvas c, RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder, float dX, float dY, int actionState, bool isCurrentlyActive)
       {
         View itemView = viewHolder.ItemView;
-        if (viewHolder.AdapterPosition == -1)
+        if (viewHolder.AdapterPosition == RecyclerView.NoPosition)
           return;
         if (!initialized) {
           Init (recyclerView.Context);

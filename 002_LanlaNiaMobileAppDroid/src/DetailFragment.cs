@@ -158,10 +158,10 @@ namespace LanlaNia.MobileApp.Droid {
         }
 
         /// <summary>
-        /// Keeps tracking running and accepts only fixes accurate to 30 metres or better.
+        /// Keeps tracking running and accepts only fixes accurate to DesiredLocationAccuracyInMeters or better.
         /// </summary>
         bool DummyLocationTracker(Android.Locations.Location location) {
-            return (location.Accuracy <= 30);
+            return (location.Accuracy <= LocationManager.DesiredLocationAccuracyInMeters);
         }
 
         private void LoadContent() {
@@ -364,12 +364,12 @@ namespace LanlaNia.MobileApp.Droid {
                         if (data.GetStringExtra("action") == Android.Provider.MediaStore.ActionImageCapture) {
                             var photoPath = ((Uri)data.GetParcelableExtra("path")).Path;
                             var fileInfo = new FileInfo(photoPath);
-                            // Files are limited to 1 through 20478976 bytes, the same range as
+                            // Files are limited to 1 through AppContext.UploadLimit bytes, the same range as
                             // HandlePickFile.
                             var fileSize = (int)fileInfo.Length;
                             if (fileSize == 0)
                                 throw new IOException(Properties.Res.ErrorEmptyFile);
-                            if (fileSize > 20478976)
+                            if (fileSize > AppContext.UploadLimit)
                                 throw new IOException(Properties.Res.ErrorFileTooLarge);
                             value = new FileField.FileDescriptor {
                                 FileName = "photo.jpg",
@@ -420,7 +420,7 @@ namespace LanlaNia.MobileApp.Droid {
             }
             if (fileSize == 0)
                 throw new IOException(Properties.Res.ErrorEmptyFile);
-            if (fileSize > 20478976)
+            if (fileSize > AppContext.UploadLimit)
                 throw new IOException(Properties.Res.ErrorFileTooLarge);
             var localPath = Path.Combine(ApplicationInfo.UploadQueuePath, Path.GetRandomFileName() + extension);
             var progressDialog = new ProgressDialog(Context);

@@ -62,7 +62,7 @@ namespace LanlaNia.MobileApp.Droid
                         request, HttpCompletionOption.ResponseHeadersRead).Result;
                     // 416 is tolerated here because it can mean the file is already complete; that
                     // case is checked below.
-                    if (response.StatusCode != System.Net.HttpStatusCode.RequestedRangeNotSatisfiable) // 416
+                    if (response.StatusCode != System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
                     {
                         response.EnsureSuccessStatusCode();
                     }

@@ -173,7 +173,7 @@ namespace LanlaNia.MobileApp.Droid
         Intent CreateCameraIntent()
         {
             var cameraIntent = new Intent(Parent.Context, typeof(PickPhotoActivity));
-            cameraIntent.PutExtra("action", "android.media.action.IMAGE_CAPTURE");
+            cameraIntent.PutExtra("action", Android.Provider.MediaStore.ActionImageCapture);
             cameraIntent.PutExtra("type", "image/*");
             cameraIntent.PutExtra("album_save", true);
             // The photo goes to a random .jpg name in the upload queue folder so captures never
@@ -188,7 +188,7 @@ namespace LanlaNia.MobileApp.Droid
             if (granted)
             {
                 var cameraIntent = CreateCameraIntent();
-                Parent.StartActivityForResult(FieldId, cameraIntent, 1);
+                Parent.StartActivityForResult(FieldId, cameraIntent, DetailFragment.PickFileActivityRequest);
             }
             else
             {
@@ -225,7 +225,7 @@ namespace LanlaNia.MobileApp.Droid
                 chooser.PutExtra(Intent.ExtraInitialIntents, new[] { cameraIntent });
 
             if (intent.ResolveActivityInfo(fileName.Context.PackageManager, 0) != null)
-                Parent.StartActivityForResult(FieldId, chooser, 1);
+                Parent.StartActivityForResult(FieldId, chooser, DetailFragment.PickFileActivityRequest);
         }
 
         public override void BindToField(TaskField field, bool readOnlyOverride)

@@ -571,7 +571,7 @@ namespace LanlaNia.MobileApp.Droid
 			if (!hasSplitView)
 			{
 				drawerToggle.DrawerIndicatorEnabled = NavigationManager.CurrentStep == 1;
-				drawerLayout.SetDrawerLockMode(NavigationManager.CurrentStep == 1 ? DrawerLayout.LockModeUnlocked : DrawerLayout.LockModeLockedClosed); // LockModeUnlocked = 0; LockModeLockedClosed = 1
+				drawerLayout.SetDrawerLockMode(NavigationManager.CurrentStep == 1 ? DrawerLayout.LockModeUnlocked : DrawerLayout.LockModeLockedClosed);
 				drawerToggle.SyncState();
 				if (NavigationManager.CurrentStep == 1)
 					selectedTaskId = 0;

@@ -942,7 +942,7 @@ namespace LanlaNia.MobileApp.Droid
 
             public override Java.Lang.Object GetSystemService(string name)
             {
-                if ("window".Equals(name))
+                if (WindowService.Equals(name))
                 {
                     return new WindowManagerWrapper(this.BaseContext.GetSystemService(name).JavaCast<IWindowManager>());
                 }

@@ -37,7 +37,7 @@ namespace LanlaNia.MobileApp.Droid
 		}
 
 		public static void CheckPermissions(string[] permission, IComponentCallbacks context, string title, string message, Action<bool> continueWith) {
-			if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.M) {
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M) {
 				new PermissionRequester {
 					Permission = permission,
 					Context = context,

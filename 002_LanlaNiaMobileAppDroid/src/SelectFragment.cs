@@ -214,7 +214,7 @@ namespace LanlaNia.MobileApp.Droid
 		void SelectionDone()
 		{
 			new Handler(msg => {
-				NavigationManager.PopStep(3, string.Join(",", Options?.Where(o => o.Selected).Select(o => o.Value).ToArray() ?? new string[0]));
+				NavigationManager.PopStep(DetailFragment.SelectOptionFragmentRequest, string.Join(",", Options?.Where(o => o.Selected).Select(o => o.Value).ToArray() ?? new string[0]));
 			}).SendEmptyMessage(0);
 		}
 

@@ -52,8 +52,7 @@ namespace LanlaNia.MobileApp.Droid
 			if (!ReadOnly)
 			{
 				Intent intent = new Intent(Parent.Context, typeof(SignActivity));
-				// 5 is the request code handed on with the field id for the sign activity result.
-				Parent.StartActivityForResult(FieldId, intent, 5);
+				Parent.StartActivityForResult(FieldId, intent, DetailFragment.SignatureActivityRequest);
 			}
 		}
 

@@ -24,7 +24,7 @@ namespace LanlaNia.MobileApp.Droid
 
 			AddContentView(textView, 1);
 			// The context-taking SetTextAppearance overload is used only below API 23.
-			if ((int)Build.VERSION.SdkInt >= 23)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
 				textView.SetTextAppearance(Android.Resource.Style.TextAppearanceMedium);
 			else
 				textView.SetTextAppearance(parent.Context, Android.Resource.Style.TextAppearanceMedium);
