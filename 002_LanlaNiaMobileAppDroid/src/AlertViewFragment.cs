@@ -61,7 +61,7 @@ namespace LanlaNia.MobileApp.Droid
             var layout = (ViewGroup)inflater.Inflate(Resource.Layout.TableViewWithBannerFragment, container, false);
             bannerView = layout.FindViewById<TextView>(Resource.Id.alertBanner);
             refresher = layout.FindViewById<SwipeRefreshLayout>(Resource.Id.tableAlerts);
-            refresher.SetOnRefreshListener((SwipeRefreshLayout.IOnRefreshListener)this);
+            refresher.SetOnRefreshListener(this);
             SetTableView(layout.FindViewById<RecyclerView>(Resource.Id.table), savedInstanceState, false);
             return layout;
         }
@@ -340,7 +340,7 @@ namespace LanlaNia.MobileApp.Droid
 
                 // The cast assumes FormattedString holds a SpannedString, which
                 // SpannableStringMarkupRenderer produced during reload.
-                textView.TextFormatted = (Java.Lang.ICharSequence)(SpannedString)alert.FormattedString;
+                textView.TextFormatted = (SpannedString)alert.FormattedString;
                 timeView.Text = Utilities.FormatUtcDate(alert.Created, false);
                 // An alert with no icon of its own gets the same glyph as WarningIconId, and one
                 // without a colour is drawn in black.
@@ -376,7 +376,7 @@ namespace LanlaNia.MobileApp.Droid
 
                             if (alert.ButtonId == 0)
                             {
-                                int backgroundColor = string.IsNullOrEmpty(button.Color) ? (int)BackgroundTints.GetThemeAttrColor(buttonView.Context, Resource.Attribute.colorPrimary) : (int)OSUtilities.ToUIColor(new RGBColor(button.Color));
+                                int backgroundColor = string.IsNullOrEmpty(button.Color) ? BackgroundTints.GetThemeAttrColor(buttonView.Context, Resource.Attribute.colorPrimary) : (int)OSUtilities.ToUIColor(new RGBColor(button.Color));
                                 var buttonBackgroundColors = BackgroundTints.BackgroundTintForColoredButton(buttonView.Context, backgroundColor);
                                 buttonTextColors = BackgroundTints.TextColorForColoredButton(buttonView.Context, backgroundColor);
 

@@ -91,7 +91,7 @@ namespace LanlaNia.MobileApp.Droid
                         dateSetter(DateTime.Today);
                         break;
                     case DialogButtonType.Negative:
-                        dateSetter(default(DateTime?));
+                        dateSetter(null);
                         break;
                     case DialogButtonType.Positive:
                         dateSetter(DatePicker.DateTime);
@@ -133,7 +133,7 @@ namespace LanlaNia.MobileApp.Droid
                         timeSetter(DateTime.Now.TimeOfDay);
                         break;
                     case DialogButtonType.Negative:
-                        timeSetter(default(TimeSpan?));
+                        timeSetter(null);
                         break;
                     case DialogButtonType.Positive:
                         timeSetter(Time);

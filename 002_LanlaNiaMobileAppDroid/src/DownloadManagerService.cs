@@ -159,8 +159,7 @@ namespace LanlaNia.MobileApp.Droid
             var intent = new global::Android.Content.Intent(DownloadManager.DownloadProgressIntent);
             intent.PutExtra("guid", guid);
             intent.PutExtra("progress", progress);
-            global::AndroidX.LocalBroadcastManager.Content.
-                LocalBroadcastManager.GetInstance(this).SendBroadcast(intent);
+            LocalBroadcastManager.GetInstance(this).SendBroadcast(intent);
         }
     }
 }

@@ -81,7 +81,6 @@ namespace LanlaNia.MobileApp.Droid
 				var fragmentCount = fragmentTypes.Length;
 				var fragmentStates = savedInstanceState.GetParcelableArray("fragmentStates");
 
-				var transaction = SupportFragmentManager.BeginTransaction();
 				for (var i = 0; i < fragmentCount; i++)
 				{
 					// Tags step1, step2, … must match the tags written in OnSaveInstanceState.

@@ -20,7 +20,6 @@ using Xamarin.Essentials;
 using ZXing;
 using ZXing.Net.Mobile.Android;
 using static Android.Widget.TextView;
-using static LanlaNia.MobileApp.Droid.OSUtilities;
 using AlertDialog = Android.App.AlertDialog;
 using Fragment = AndroidX.Fragment.App.Fragment;
 using FragmentManager = AndroidX.Fragment.App.FragmentManager;
@@ -192,8 +191,7 @@ namespace LanlaNia.MobileApp.Droid
         public NavigationManager(AppCompatActivity activity, int contentFrameId, int startStepOffset = 0)
         {
             Activity = activity;
-            // contentFrameId starts at 0, so adding gives the same value as assigning.
-            this.contentFrameId += contentFrameId;
+            this.contentFrameId = contentFrameId;
             this.stepCount = 0;
             this.startStepOffset = startStepOffset;
             this.FragmentManager.BackStackChanged += FragmentManager_BackStackChanged;
@@ -240,7 +238,7 @@ namespace LanlaNia.MobileApp.Droid
                 for (int i = 1; i <= stepCount; i++)
                 {
                     var tag = GetStepTag(i);
-                    var fragment = ((FragmentActivity)this.Activity).SupportFragmentManager.GetFragment(state, tag);
+                    var fragment = this.Activity.SupportFragmentManager.GetFragment(state, tag);
 
                     // A restored fragment whose view is still attached to another parent is
                     // removed first, so the Replace below can host it in the content frame.
@@ -272,7 +270,7 @@ namespace LanlaNia.MobileApp.Droid
         {
             if (outState != null)
             {
-                var fragmentManager = ((FragmentActivity)Activity).SupportFragmentManager;
+                var fragmentManager = Activity.SupportFragmentManager;
                 outState.PutInt("stepCount", stepCount);
                 for (int i = 1; i <= stepCount; i++)
                 {
@@ -416,7 +414,7 @@ namespace LanlaNia.MobileApp.Droid
 
         FragmentManager FragmentManager
         {
-            get { return ((FragmentActivity)Activity).SupportFragmentManager; }
+            get { return Activity.SupportFragmentManager; }
         }
     }
 

@@ -61,8 +61,7 @@ namespace LanlaNia.MobileApp.Droid {
 		public static Color GetColorFromResource(this Context context, int colorAttrId) {
 			var typedValue = new TypedValue();
 			context.Theme.ResolveAttribute(colorAttrId, typedValue, true);
-			var color = typedValue.Data;
-			return new Color(color);
+			return new Color(typedValue.Data);
 		}
 
 		public static Drawable LoadTinted(this Context context, int resId, int colorAttrId = 0) {
@@ -200,7 +199,7 @@ namespace LanlaNia.MobileApp.Droid {
 			var lang = locale.Language.ToLowerInvariant();
 			// Falls back to "en" when the device language matches no neutral culture, so the
 			// overlay source below is never null.
-			var result = System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.NeutralCultures).FirstOrDefault((System.Globalization.CultureInfo c) => c.Name == lang)
+			var result = System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.NeutralCultures).FirstOrDefault(c => c.Name == lang)
 				?? System.Globalization.CultureInfo.GetCultureInfo("en");
 			var country = "-" + locale.Country.ToUpperInvariant();
 			var langLoc = lang + country;
@@ -223,7 +222,6 @@ namespace LanlaNia.MobileApp.Droid {
 					cuLoc.DateTimeFormat.DayNames = result.DateTimeFormat.DayNames;
 					cuLoc.DateTimeFormat.MonthGenitiveNames = result.DateTimeFormat.MonthGenitiveNames;
 					cuLoc.DateTimeFormat.MonthNames = result.DateTimeFormat.MonthNames;
-					cuLoc.DateTimeFormat.ShortestDayNames = result.DateTimeFormat.ShortestDayNames;
 					cuLoc.DateTimeFormat.ShortestDayNames = result.DateTimeFormat.ShortestDayNames;
 					cuLoc.NumberFormat.NaNSymbol = result.NumberFormat.NaNSymbol;
 					cuLoc.NumberFormat.NativeDigits = result.NumberFormat.NativeDigits;

@@ -162,7 +162,6 @@ namespace LanlaNia.MobileApp.Droid
 				// scrolling and the child's own touch handling unaffected.
 				if (view != null && gestureDetector.OnTouchEvent(e))
 				{
-					var childPosition = rv.GetChildAdapterPosition(view);
 					var cell = (TableCell)rv.GetChildViewHolder(view);
 					if (cell != null)
 						context.OnCellClicked(cell);
